@@ -57,7 +57,7 @@ namespace EcOnPc
 			set { mCurrentPosition = value; }
 		}
 
-		private string mHoopFolder = "\\hoop";
+		private string mHoopFolder = "/hoop";
 		private string mHoopFileName;
 
 		private string mHoopName;

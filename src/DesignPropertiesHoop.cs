@@ -4,8 +4,7 @@ using System.Runtime.InteropServices;
 using EcOnPc;
 
 using EMBClasses;
-using EMBCommon.ExternalWrapper;
-using OptimaCommands;
+using static EcOnPc.OptimaCommands;
 
 
 namespace EcOnPc

@@ -3,9 +3,6 @@ using System.Xml;
 using System.IO;
 using System.CodeDom;
 using EcOnPc;
-using EcOnPc.DataManagerMultihead;
-using ColorsOnMachine;
-using EMBCommon;
 
 namespace EcOnPc
 {

@@ -55,9 +55,9 @@ namespace EcOnPc
 
 		public Logger(string name)
 		{
-			filePath=workingFolder+"\\"+name+".txt";
-			filePathLong=workingFolder+"\\"+name+"long.txt";
-			filePathBin=workingFolder+"\\"+name+".exp";
+			filePath=workingFolder+"/"+name+".txt";
+			filePathLong=workingFolder+"/"+name+"long.txt";
+			filePathBin=workingFolder+"/"+name+".exp";
 		}
 
 		/// <summary>

@@ -1,5 +1,5 @@
 using System.Xml;
-using OptimaCommands;
+using static EcOnPc.OptimaCommands;
 
 namespace EcOnPc
 {

@@ -6,7 +6,7 @@ using System.Threading;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
 
-using EcOnPc.OptimaCommands;
+using static EcOnPc.OptimaCommands;
 
 namespace EcOnPc
 {
@@ -1174,7 +1174,7 @@ namespace EcOnPc
 
         public void OM1SetUpperThreadSupervision(TNoThreadSewing code)
         {
-            if (code == TNoThreadSewing.tsAllowed)
+            if (code == TNoThreadSewing.ntsAllowed)
             {
                 m_PCState |= 0x01;
             }
@@ -1196,7 +1196,7 @@ namespace EcOnPc
 
         public void OM1Set8StitchStop(T8StitchStop code)
         {
-            if (code == T8StitchStop.ssAktiv)
+            if (code == T8StitchStop.ss8StitchStop)
             {
                 m_PCState |= 0x02;
             }

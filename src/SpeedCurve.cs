@@ -23,7 +23,7 @@ namespace EcOnPc
 
 		public SpeedCurve(string workingFolder)
 		{
-			mSpeedCurveFileName = workingFolder +"\\SpeedStchLenCurve_CB.xml";
+			mSpeedCurveFileName = workingFolder +"/SpeedStchLenCurve_CB.xml";
 		}
 
 		public bool LoadSpeedCurveInformation()
