@@ -284,7 +284,7 @@ namespace EcOnPc
 					bool first = true;
 					for (int outlineIndex = 0; outlineIndex < mOutline.Length; outlineIndex++)
 					{
-						delta = mOutline[outlineIndex] - mOutline[(outlineIndex + 1) % mOutline.Length];
+						delta = mOutline[(outlineIndex + 1) % mOutline.Length] - mOutline[outlineIndex];
 						if (!first)
 						{
 							hOutline = hOutline + ",";

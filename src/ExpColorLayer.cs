@@ -35,7 +35,7 @@ namespace EcOnPc
         }
         public uint NbOfPcStitches
         {
-            get { return PcColorLayer == null ? 0 : (uint)PcColorLayer.Length; }
+            get { return (uint)PcColorLayer.Length; }
         }
         public int RealLayerStartIndex
         {
@@ -56,6 +56,13 @@ namespace EcOnPc
 
         public void CreateOptimizedPcLayer(bool optimize)
         {
+            // an outline layer is made larger than it needs: drop the unused entries at its end
+            while (mNbOfStitches > 1 && ColorLayer[mNbOfStitches - 1].deltaX == 0 && ColorLayer[mNbOfStitches - 1].deltaY == 0
+                && ColorLayer[mNbOfStitches - 1].code == 0)
+            {
+                mNbOfStitches--;
+            }
+            Array.Resize(ref ColorLayer, mNbOfStitches);
             PcColorLayer = new OptimaCommands.ExpPcFragment[mNbOfStitches];
             mRealLayerStartIndex = -1;
             for (int i = 0; i < mNbOfStitches; i++)
@@ -81,10 +88,6 @@ namespace EcOnPc
         /// </summary>
         public uint GetRemainingEmbroideryTime(uint stitchIndex)
         {
-            if (stitchIndex >= NbOfPcStitches)
-            {
-                return 0;
-            }
             return ExpDesign.CalcEmbroideryTimeExact(NbOfPcStitches - (uint)PcColorLayer[stitchIndex].index);
         }
 

@@ -32,7 +32,8 @@ namespace GotDotNet.XPath
 
 		public string GetAttribute(string name)
 		{
-			return mMatches.Current.GetAttribute(name, "");
+			XPathNavigator attribute = mMatches.Current.Clone();
+			return attribute.MoveToAttribute(name, "") ? attribute.Value : null;
 		}
 	}
 }
