@@ -57,15 +57,6 @@ namespace EcOnPc.Tests
 			return (sbyte)f.deltaX + "," + (sbyte)f.deltaY + "," + f.code + "," + f.RPM;
 		}
 
-		// as the program loads a design: the properties, then the EXP file they name, beside them
-		static ExpDesign Load(string xmlFile)
-		{
-			DesignPropertiesXmlWrapper properties = new DesignPropertiesXmlWrapper(xmlFile);
-			properties.Close();
-			byte[] exp = File.ReadAllBytes(Path.GetDirectoryName(xmlFile) + "/" + properties.GetDesignInformation.FileName);
-			return new ExpDesign(exp, properties.GetExpColorList, properties.GetDesignInformation);
-		}
-
 		static string Info(ExpDesign d)
 		{
 			DesignInformation i = d.DesignInfo;
@@ -81,7 +72,7 @@ namespace EcOnPc.Tests
 		[Fact]
 		public void LoadsDesignWithItsColorLayers()
 		{
-			ExpDesign house = Load(SampleXml);
+			ExpDesign house = MainScreen.LoadDesign(SampleXml);
 			Assert.Equal("House|sample.exp|29|4|2|20|30|10|10|15|15|-100|150|200|-300|22|-100,-150|20,-150|0|10|20,-150|-100,50|2", Info(house));
 			ExpColor blue = house.ExpColorList[0], red = house.ExpColorList[1];
 			Assert.Equal("80,0,4,0|ff1e64b4|40|3611|Isacord|Blue|22|ffc81e1e|1903|10", J(F(house.ExpColorLayerList[0].ColorLayer[16]),
@@ -89,7 +80,7 @@ namespace EcOnPc.Tests
 				red.ManufactureCode, red.NbOfStitches));
 
 			// the stitch that does not move counts for the design, not for its layer; a colour change counts as a jump
-			ExpDesign bar = Load(mBarXml);
+			ExpDesign bar = MainScreen.LoadDesign(mBarXml);
 			Assert.Equal("Gruene Saeule|Bar [shop42].exp|2405|2|2|14|30|7|7|15|15|-70|150|140|-300|2400|-70,-150|-70,-150|0|5|-70,-150|30,-150|1",
 				Info(bar));
 			// letters leave the thread code, a white thread is shown light blue, "Cut n" marks a cut layer with tool n
@@ -116,14 +107,14 @@ namespace EcOnPc.Tests
 		public void ShowsStitchesInTheirColours()
 		{
 			Color blue = Color.FromArgb(30, 100, 180), red = Color.FromArgb(200, 30, 30);
-			ExpDesign house = Load(SampleXml);
+			ExpDesign house = MainScreen.LoadDesign(SampleXml);
 			Assert.True(Pixels(house, blue) > 20 && Pixels(house, red) > 20);
 			// the active layer keeps its colour, the others are drawn grey; the design's colour list stays
 			house.SetActiveLayer(1);
 			Assert.True(Pixels(house, blue) == 0 && Pixels(house, red) > 20 && Pixels(house, Color.Gainsboro) > 20);
 			Assert.Equal(blue.ToArgb(), house.ExpColorList[0].ColorVal.ToArgb());
 
-			ExpDesign bar = Load(mBarXml);
+			ExpDesign bar = MainScreen.LoadDesign(mBarXml);
 			Assert.True(Pixels(bar, Color.FromArgb(0, 160, 0)) > 100 && Pixels(bar, Color.FromArgb(0xdd, 0xdd, 0xff)) > 5);
 		}
 
@@ -149,7 +140,7 @@ namespace EcOnPc.Tests
 		[Fact]
 		public void DescribesDesignForTheGui()
 		{
-			ExpDesign house = Load(SampleXml), bar = Load(mBarXml);
+			ExpDesign house = MainScreen.LoadDesign(SampleXml), bar = MainScreen.LoadDesign(mBarXml);
 			ExpDesignCollection designs = new ExpDesignCollection();
 			designs.Add(house);
 			designs.Add(bar);
@@ -195,7 +186,7 @@ namespace EcOnPc.Tests
 		[Fact]
 		public void FollowsDesignWhileEmbroidering()
 		{
-			ExpDesign house = Load(SampleXml);
+			ExpDesign house = MainScreen.LoadDesign(SampleXml);
 			OptimaCommands.ExpFragment[] fragment = Fragment();
 			int clr = 0, fragmentIndex = 0;
 			house.SetProcessStart(0, 0);
@@ -217,7 +208,7 @@ namespace EcOnPc.Tests
 			Assert.Equal("-60,100,4,100|-50,0,0,100|0,0,0,0", J(F(raw[0]), F(raw[9]), F(raw[10])));
 
 			// a section change mark stays unless the design starts from its beginning; a layer longer than a fragment goes in two
-			ExpDesign bar = Load(mBarXml);
+			ExpDesign bar = MainScreen.LoadDesign(mBarXml);
 			bar.ExpColorLayerList[0].SetCodeForHoopSectionChange(2100);
 			bar.SetProcessStart(1000, 0);
 			Assert.Equal("183|4|1406|58.4|1399|58.3", J(bar.RemainingEmbroideryTime, bar.GetRemainingEmbroideryTimeMin(), bar.RemainingNbOfStitches,
@@ -240,7 +231,7 @@ namespace EcOnPc.Tests
 		[Fact]
 		public void FindsStitchPositions()
 		{
-			ExpDesign house = Load(SampleXml);
+			ExpDesign house = MainScreen.LoadDesign(SampleXml);
 			house.SetProcessStart(4, 1);
 			Coordinate end = new Coordinate(1000, 0);
 			house.CalculatePositionOfCurrentStitch(end, true);
@@ -295,7 +286,7 @@ namespace EcOnPc.Tests
 		{
 			foreach (string xml in new string[] { SampleXml, mBarXml })
 			{
-				ExpDesign d = Load(xml);
+				ExpDesign d = MainScreen.LoadDesign(xml);
 				uint jumps = d.DesignInfo.NbOfJumps, stitches = d.DesignInfo.NbOfStitches;
 				d.SetDesignOutlineAsColorLayer();
 				Coordinate[] outline;
@@ -307,7 +298,7 @@ namespace EcOnPc.Tests
 						Assert.Contains(corner, outline);
 				}
 
-				d = Load(xml);
+				d = MainScreen.LoadDesign(xml);
 				Hoop hoop = new Hoop(OptimaCommands.THoopCode.hcLargeHoop);
 				Assert.True(hoop.LoadHoopInformation());
 				d.SetHoopOutlineAsColorLayer(hoop);
@@ -323,7 +314,7 @@ namespace EcOnPc.Tests
 			Registry.CurrentUser.CreateSubKey(key).Close();
 			try
 			{
-				ExpDesign house = Load(SampleXml), bar = Load(mBarXml);
+				ExpDesign house = MainScreen.LoadDesign(SampleXml), bar = MainScreen.LoadDesign(mBarXml);
 				EmbroideryLocation location = new EmbroideryLocation(key);
 				location.StoreSignatureAndPosition(house, 12, -34, OptimaCommands.THoopCode.hcMiddleHoop);
 				location.StoreProgress(21, 0);
@@ -357,7 +348,7 @@ namespace EcOnPc.Tests
 		{
 			foreach (string xml in new string[] { SampleXml, mBarXml })
 			{
-				DesignInformation info = Load(xml).DesignInfo;
+				DesignInformation info = MainScreen.LoadDesign(xml).DesignInfo;
 				info.HoopType = OptimaCommands.THoopCode.hcLargeHoop;
 				info.design_start_offset_x = 40;
 				info.design_start_offset_y = -20;
