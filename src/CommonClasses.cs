@@ -124,7 +124,7 @@ namespace EcOnPc
 		{
 			bool ok = true;
 			Coordinate wouldBePosition = mChangePosition - mCenter - (absoluteCoordinate - mChangePositionAbsolute);
-			if (wouldBePosition.Equals(mCurrentPosition))
+			if (!wouldBePosition.Equals(mCurrentPosition))
 			{
 				offset.SetCoordinate(wouldBePosition - mCurrentPosition);
 			}

@@ -27,6 +27,7 @@ namespace EcOnPc
         private bool m_Demo;
         private ulong m_NMState = 0x0002;
         private ulong m_ESState = 0x800f;
+        private ulong m_PCState;
         private Coordinate m_XYPos = new Coordinate(0, 0);
         private byte m_KorrX;
         private byte m_KorrY;
@@ -68,8 +69,7 @@ namespace EcOnPc
         }
         public ulong DemoPCStatus
         {
-            // nothing the demo machine does depends on the PC state
-            set { }
+            set { m_PCState = value; }
         }
         public Coordinate XYPosAbsolute
         {
@@ -246,6 +246,13 @@ namespace EcOnPc
                         m_StitchTime = 0;
                         return;
                     }
+                    if (m_Fragment != null && m_FragmentPos == OM1_FRAGMENT_SIZE && m_Fragments.Peek().Color != m_Fragment.Color)
+                    {
+                        // the full fragment was the colour's last one
+                        FinishColor();
+                        m_Fragment = null;
+                        return;
+                    }
                     m_Fragment = m_Fragments.Dequeue();
                     m_FragmentPos = 0;
                     if (m_Fragment.Color != m_ColorIndex)
@@ -271,16 +278,22 @@ namespace EcOnPc
                 }
                 if (m_FragmentPos == m_Fragment.Stitches.Length && m_FragmentPos < OM1_FRAGMENT_SIZE)
                 {
-                    m_DriveOn = false;
-                    m_Requests.Enqueue(StateReply((byte)TOptimaM1ComMember.ocmSRMA200, TOptimaCmdId.ocnEmbroideryFinished, ESReport));
+                    FinishColor();
                 }
-                else if ((m_ESState & SRM_EXCEPTION_STOP_AFTER_8_STITCHES_MASK) != 0 && m_StitchesSinceStart == 8)
+                else if ((m_ESState & SRM_EXCEPTION_STOP_AFTER_8_STITCHES_MASK) != 0 && (m_PCState & STOP_AFTER_8_STITCHES_DISABLED_MASK) == 0
+                         && m_StitchesSinceStart == 8)
                 {
                     m_DriveOn = false;
                     m_Requests.Enqueue(StateReply((byte)TOptimaM1ComMember.ocmSRMA200, TOptimaCmdId.ocnResetMainDrive,
                                                   ESReport | SRM_EXCEPTION_STOP_AFTER_8_STITCHES_MASK));
                 }
             }
+        }
+
+        private void FinishColor()
+        {
+            m_DriveOn = false;
+            m_Requests.Enqueue(StateReply((byte)TOptimaM1ComMember.ocmSRMA200, TOptimaCmdId.ocnEmbroideryFinished, ESReport));
         }
 
         public bool GetNextRequest(ref OptimaCmdHeader hdr)

@@ -382,7 +382,7 @@ namespace EcOnPc
             }
             return Color.FromArgb((int)answer);
         }
-        private float GetK(float dpiX, float dpiY, System.Drawing.Rectangle rect, float rand)
+        private float GetK(float dpiX, float dpiY, ref System.Drawing.Rectangle rect, float rand)
         {
             if (mKset < 0.0)
             {
@@ -532,7 +532,7 @@ namespace EcOnPc
             Size szMax = new Size(rect.Right, rect.Bottom);
             Size szMin = new Size(rect.Left, rect.Top);
 
-            mK = GetK(gr.DpiX, gr.DpiY, rect, rand);
+            mK = GetK(gr.DpiX, gr.DpiY, ref rect, rand);
 
             PointF p0 = new PointF(rect.Width / 2, rect.Height /2);
             PointF pc0 = new PointF(rect.Width / 2, rect.Height / 2);

@@ -71,6 +71,7 @@ public class HoopManager
 	public void SetAttachedHoop(OptimaCommands.THoopCode code, OptimaCommands.TFreiarmCode freiarm)
 	{
 		// freiarm
+		mFreeArm = false;
 		if (freiarm == OptimaCommands.TFreiarmCode.mcFreiarm)
 		{
 			mFreeArm = true;

@@ -117,6 +117,11 @@ namespace EcOnPc
             Hoop hoop = mHoopManager.AttachedHoop;
             hoop.SetHoopPos(x, y, relative);
             Coordinate target = hoop.TranslateAbsoluteToCenterHoopCoordinate(hoop.CurrentPosition);
+            if (m_OM1CommCtrl.OM1GetFreeArm())
+            {
+                // the frame does not know the free arm's offset that XYPosAbsolute adds
+                target = target - new Coordinate(-350, 800);
+            }
             if (!m_OM1CommCtrl.OM1MoveSRMHoop((short)target.X, (short)target.Y))
             {
                 return false;
@@ -127,6 +132,7 @@ namespace EcOnPc
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
+            e.Graphics.PageUnit = GraphicsUnit.Millimeter;
             if (mExpDesign != null)
             {
                 mExpDesign.Show(e.Graphics, ClientRectangle, 5);

@@ -1174,7 +1174,7 @@ namespace EcOnPc
 
         public void OM1SetUpperThreadSupervision(TNoThreadSewing code)
         {
-            if (code == TNoThreadSewing.ntsAllowed)
+            if (code == TNoThreadSewing.ntsNo)
             {
                 m_PCState |= 0x01;
             }
@@ -1196,7 +1196,7 @@ namespace EcOnPc
 
         public void OM1Set8StitchStop(T8StitchStop code)
         {
-            if (code == T8StitchStop.ss8StitchStop)
+            if (code == T8StitchStop.ss8StitchStopDisabled)
             {
                 m_PCState |= 0x02;
             }

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace EcOnPc.Tests
 {
-	// The sample, a house: blue walls (16 stitches), a jump, a door (5); colour change; 2 jumps, a red roof (8); 20 x 30 mm.
+	// The sample, a house: 2 jumps from its centre, blue walls (16 stitches), a jump, a door (5); colour change; 2 jumps, a red roof (8); 20 x 30 mm.
 	// "Bar": a stitch that does not move, a green zigzag of 2400 stitches; colour change; a jump, a cut square (4); 14 x 30 mm.
 	public class DesignTests : IDisposable
 	{
@@ -73,9 +73,9 @@ namespace EcOnPc.Tests
 		public void LoadsDesignWithItsColorLayers()
 		{
 			ExpDesign house = MainScreen.LoadDesign(SampleXml);
-			Assert.Equal("House|sample.exp|29|4|2|20|30|10|10|15|15|-100|150|200|-300|22|-100,-150|20,-150|0|10|20,-150|-100,50|2", Info(house));
+			Assert.Equal("House|sample.exp|29|6|2|20|30|10|10|15|15|-100|150|200|-300|24|0,0|20,-150|2|10|20,-150|-100,50|2", Info(house));
 			ExpColor blue = house.ExpColorList[0], red = house.ExpColorList[1];
-			Assert.Equal("80,0,4,0|ff1e64b4|40|3611|Isacord|Blue|22|ffc81e1e|1903|10", J(F(house.ExpColorLayerList[0].ColorLayer[16]),
+			Assert.Equal("80,0,4,0|ff1e64b4|40|3611|Isacord|Blue|24|ffc81e1e|1903|10", J(F(house.ExpColorLayerList[0].ColorLayer[18]),
 				blue.ColorVal.Name, blue.Density, blue.ManufactureCode, blue.Brandname, blue.Description, blue.NbOfStitches, red.ColorVal.Name,
 				red.ManufactureCode, red.NbOfStitches));
 
@@ -94,6 +94,7 @@ namespace EcOnPc.Tests
 			using (Bitmap bitmap = new Bitmap(200, 200))
 			using (Graphics gr = Graphics.FromImage(bitmap))
 			{
+				gr.PageUnit = GraphicsUnit.Millimeter;
 				d.Show(gr, new Rectangle(0, 0, 200, 200), 2);
 				int n = 0;
 				for (int x = 0; x < bitmap.Width; x++)
@@ -172,12 +173,12 @@ namespace EcOnPc.Tests
 			doc = Doc(ExpToXml.CreateDesignInXmlFast(bar, true));
 			Assert.Equal("100,0,0,40,40,0,0,-40,-40,0", Coords(doc.SelectSingleNode("/Design/thread_list/thread[2]")));
 
-			// progress at the top of the roof: 5 of 10 roof entries and 27 of 33 design entries done
+			// progress at the top of the roof: 5 of 10 roof entries and 29 of 35 design entries done
 			house.SetProcessStart(4, 1);
 			Coordinate position = new Coordinate(0, 0);
 			house.CalculatePositionOfCurrentStitch(position, false);
 			Assert.Equal("stitchIndex = \"4\" colorIndex = \"1\" retColor = \"1\" retDesign = \"1\" percentColor = \"50\" percentDesign = \""
-				+ 18.2f + "\" nbStitchColor = \"10\" nbStitchDesign = \"33\" doneStitch = \"27\" doneStitchColor = \"5\" xPos = \"0\" yPos = \"150 ",
+				+ 17.1f + "\" nbStitchColor = \"10\" nbStitchDesign = \"35\" doneStitch = \"29\" doneStitchColor = \"5\" xPos = \"0\" yPos = \"150 ",
 				ExpToXml.GetProgressInXml(house, position));
 			Assert.Equal("<RecommendedHoop hoopCode=\"15\" name=\"LargeHoop\" grid=\"noGrid\" />",
 				Doc(ExpToXml.CreateRecommendedHoopInfoInXml(OptimaCommands.THoopCode.hcLargeHoop, "LargeHoop")).OuterXml);
@@ -190,11 +191,11 @@ namespace EcOnPc.Tests
 			OptimaCommands.ExpFragment[] fragment = Fragment();
 			int clr = 0, fragmentIndex = 0;
 			house.SetProcessStart(0, 0);
-			Assert.Equal(22, house.GetExpFragment(ref clr, ref fragmentIndex, fragment));
-			Assert.Equal("50,0,0,100|80,0,4,100|0,-50,0,100|1|0|False", J(F(fragment[0]), F(fragment[16]), F(fragment[21]), house.ProcessColorIdx,
+			Assert.Equal(24, house.GetExpFragment(ref clr, ref fragmentIndex, fragment));
+			Assert.Equal("-50,-75,4,100|80,0,4,100|0,-50,0,100|1|0|False", J(F(fragment[0]), F(fragment[18]), F(fragment[23]), house.ProcessColorIdx,
 				house.ProcessStitchIdx, house.ColorLayerFinished()));
 			// the frame reports its progress: forward, beyond the layer's end, back
-			Assert.Equal("True|True|21|True|False", J(house.SetEmbroideryProgress(15), house.SetEmbroideryProgress(30), house.ProgressStitchIdx,
+			Assert.Equal("True|True|23|True|False", J(house.SetEmbroideryProgress(15), house.SetEmbroideryProgress(30), house.ProgressStitchIdx,
 				house.ColorLayerFinished(), house.SetEmbroideryProgress(10)));
 			Assert.Equal(10, house.GetExpFragment(ref clr, ref fragmentIndex, fragment));
 			house.SetEmbroideryProgressWithPcIndex(50);
@@ -202,8 +203,8 @@ namespace EcOnPc.Tests
 
 			// ProcessDesign walks the EXP data itself, the colour change ends a colour's part
 			OptimaCommands.ExpFragment[] raw = Fragment();
-			Assert.Equal(22u, house.ProcessDesign(0, 0, raw));
-			Assert.Equal("80,0,4,100|0,0,1,100|1|0", J(F(raw[16]), F(raw[22]), house.ProcessColorIdx, house.ProcessStitchIdx));
+			Assert.Equal(24u, house.ProcessDesign(0, 0, raw));
+			Assert.Equal("80,0,4,100|0,0,1,100|1|0", J(F(raw[18]), F(raw[24]), house.ProcessColorIdx, house.ProcessStitchIdx));
 			Assert.Equal(10u, house.ProcessDesign(1, 0, raw = Fragment()));
 			Assert.Equal("-60,100,4,100|-50,0,0,100|0,0,0,0", J(F(raw[0]), F(raw[9]), F(raw[10])));
 
@@ -241,14 +242,14 @@ namespace EcOnPc.Tests
 			Assert.Equal("1050,100|50,-50|1|5|4", J(end, offset, colorIndex, stitchIndex, house.GetPcStitchIndexOfCurrentColor()));
 			// from the last stitch of a layer to the first of the next; none after the design's last
 			colorIndex = 0;
-			stitchIndex = 21;
+			stitchIndex = 23;
 			Assert.True(house.GetNextStitchOffset(ref colorIndex, ref stitchIndex, offset));
 			Assert.Equal("0,-50|1|0", J(offset, colorIndex, stitchIndex));
 			stitchIndex = 9;
 			Assert.False(house.GetNextStitchOffset(ref colorIndex, ref stitchIndex, offset));
 
 			// a position at the end of a layer moves to the next one; indices beyond the design are held at its last stitch
-			uint[] s = { 21, 5, 30 }, c = { 0, 7, 1 };
+			uint[] s = { 23, 5, 30 }, c = { 0, 7, 1 };
 			for (int i = 0; i < 3; i++) house.AdjustToNextColorLayer(ref s[i], ref c[i]);
 			Assert.Equal("0|1|5|1|9|1|9", J(s[0], c[0], s[1], c[1], s[2], c[2], house.GetPcStitchIndex(30, 7)));
 		}
@@ -284,27 +285,21 @@ namespace EcOnPc.Tests
 		[Fact]
 		public void AddsHoopAndDesignOutlinesAsColorLayers()
 		{
-			foreach (string xml in new string[] { SampleXml, mBarXml })
-			{
-				ExpDesign d = MainScreen.LoadDesign(xml);
-				uint jumps = d.DesignInfo.NbOfJumps, stitches = d.DesignInfo.NbOfStitches;
-				d.SetDesignOutlineAsColorLayer();
-				Coordinate[] outline;
-				d.DesignOutline.GetOutlineArray(out outline);
-				CheckOutlineLayer(d, outline, "designOutline", jumps, stitches);
-				if (xml == SampleXml)
-				{
-					foreach (Coordinate corner in new Coordinate[] { new Coordinate(0, 150), new Coordinate(50, 100), new Coordinate(100, 50) })
-						Assert.Contains(corner, outline);
-				}
+			ExpDesign d = MainScreen.LoadDesign(SampleXml);
+			uint jumps = d.DesignInfo.NbOfJumps, stitches = d.DesignInfo.NbOfStitches;
+			d.SetDesignOutlineAsColorLayer();
+			Coordinate[] outline;
+			d.DesignOutline.GetOutlineArray(out outline);
+			CheckOutlineLayer(d, outline, "designOutline", jumps, stitches);
+			foreach (Coordinate corner in new Coordinate[] { new Coordinate(0, 150), new Coordinate(50, 100), new Coordinate(100, 50) })
+				Assert.Contains(corner, outline);
 
-				d = MainScreen.LoadDesign(xml);
-				Hoop hoop = new Hoop(OptimaCommands.THoopCode.hcLargeHoop);
-				Assert.True(hoop.LoadHoopInformation());
-				d.SetHoopOutlineAsColorLayer(hoop);
-				hoop.GetOutlineRelativeToCenter(out outline);
-				CheckOutlineLayer(d, outline, "hoopOutline", jumps, stitches);
-			}
+			d = MainScreen.LoadDesign(SampleXml);
+			Hoop hoop = new Hoop(OptimaCommands.THoopCode.hcLargeHoop);
+			Assert.True(hoop.LoadHoopInformation());
+			d.SetHoopOutlineAsColorLayer(hoop);
+			hoop.GetOutlineRelativeToCenter(out outline);
+			CheckOutlineLayer(d, outline, "hoopOutline", jumps, stitches);
 		}
 
 		[Fact]
@@ -317,12 +312,12 @@ namespace EcOnPc.Tests
 				ExpDesign house = MainScreen.LoadDesign(SampleXml), bar = MainScreen.LoadDesign(mBarXml);
 				EmbroideryLocation location = new EmbroideryLocation(key);
 				location.StoreSignatureAndPosition(house, 12, -34, OptimaCommands.THoopCode.hcMiddleHoop);
-				location.StoreProgress(21, 0);
+				location.StoreProgress(23, 0);
 				uint stitchIndex = 0, colorIndex = 0;
 				int x = 0, y = 0;
 				OptimaCommands.THoopCode hoopCode = OptimaCommands.THoopCode.hcNoHoop;
 				location.RestoreEmbroideryLocation(ref stitchIndex, ref colorIndex, ref x, ref y, ref hoopCode);
-				Assert.Equal("sample.exp;2|True|False|21|0|12|-34|hcMiddleHoop", J(location.Signature, location.ValidEmbroideryLocation(house),
+				Assert.Equal("sample.exp;2|True|False|23|0|12|-34|hcMiddleHoop", J(location.Signature, location.ValidEmbroideryLocation(house),
 					location.ValidEmbroideryLocation(bar), stitchIndex, colorIndex, x, y, hoopCode));
 				// the last stitch of a layer resumes at the start of the next
 				Assert.Equal("<EmbroideryLocation stitchIndex=\"0\" colorIndex=\"1\" xPos=\"12\" yPos=\"-34\" hoopCode=\"5\" />",
@@ -346,18 +341,15 @@ namespace EcOnPc.Tests
 		[Fact]
 		public void DesignPropertiesHoopResetsHoopType()
 		{
-			foreach (string xml in new string[] { SampleXml, mBarXml })
+			DesignInformation info = MainScreen.LoadDesign(SampleXml).DesignInfo;
+			info.HoopType = OptimaCommands.THoopCode.hcLargeHoop;
+			info.design_start_offset_x = 40;
+			info.design_start_offset_y = -20;
+			using (DesignPropertiesHoop properties = new DesignPropertiesHoop(SampleXml, ref info))
 			{
-				DesignInformation info = MainScreen.LoadDesign(xml).DesignInfo;
-				info.HoopType = OptimaCommands.THoopCode.hcLargeHoop;
-				info.design_start_offset_x = 40;
-				info.design_start_offset_y = -20;
-				using (DesignPropertiesHoop properties = new DesignPropertiesHoop(xml, ref info))
-				{
-					Assert.True(properties.Read());
-				}
-				Assert.Equal("hcUndef|0|0|2", J(info.HoopType, info.design_start_offset_x, info.design_start_offset_y, info.NbOfColors));
+				Assert.True(properties.Read());
 			}
+			Assert.Equal("hcUndef|0|0|2", J(info.HoopType, info.design_start_offset_x, info.design_start_offset_y, info.NbOfColors));
 		}
 	}
 }

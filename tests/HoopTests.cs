@@ -103,6 +103,11 @@ namespace EcOnPc.Tests
 			Assert.Equal(THoopCode.hcSmallHoop, manager.GetHoopCodeOfAttachedHoop());
 			Assert.Equal("SmallHoopFreeArm", manager.GetHoop(THoopCode.hcSmallHoop).HoopName);
 			Assert.Equal("SmallHoopFreeArm", Root(manager.CreateHoopInformationInXml("13")).SelectSingleNode("HoopType/@name").Value);
+
+			// the free arm is taken off
+			manager.SetAttachedHoop(THoopCode.hcSmallHoop, TFreiarmCode.mcNormal);
+			Assert.Equal("SmallHoopNoFreeArm", manager.GetHoop(THoopCode.hcSmallHoop).HoopName);
+			Assert.Equal("SmallHoopNoFreeArm", Root(manager.CreateHoopInformationInXml("13")).SelectSingleNode("HoopType/@name").Value);
 		}
 
 		[Fact]
@@ -181,10 +186,13 @@ namespace EcOnPc.Tests
 			Assert.Equal(Co(110, -20), hoop.CurrentPosition);
 			Assert.Equal(Co(119, -21), hoop.BackupPosition);
 
+			// the frame 10 off, then 1 off
 			Coordinate offset = Co(0, 0);
-			Assert.True(hoop.VerifyCurrentPositionAbsolute(Co(390, 1295), offset));
-			Assert.Equal(Co(0, 0), offset);
-			Assert.False(hoop.VerifyCurrentPositionAbsolute(Co(400, 1295), Co(7, 7)));
+			Assert.False(hoop.VerifyCurrentPositionAbsolute(Co(400, 1295), offset));
+			Assert.Equal(Co(-10, 0), offset);
+			Assert.True(hoop.VerifyCurrentPositionAbsolute(Co(390, 1294), offset));
+			Assert.Equal(Co(0, 1), offset);
+			Assert.Equal(Co(110, -20), hoop.CurrentPosition);
 		}
 
 		[Fact]

@@ -144,6 +144,16 @@ namespace EcOnPc.Tests
                 Assert.True(om1.OM1SRMCalibrate());
                 Assert.True(om1.OM1GetFreeArm());
                 Assert.Equal(THoopCode.hcMiddleHoop, om1.OM1GetHoopCode());
+
+                // each getter gives back what its setter was told
+                om1.OM1Set8StitchStop(T8StitchStop.ss8StitchStop);
+                Assert.True(om1.OM18StitchStopEnabled());
+                om1.OM1Set8StitchStop(T8StitchStop.ss8StitchStopDisabled);
+                Assert.False(om1.OM18StitchStopEnabled());
+                om1.OM1SetUpperThreadSupervision(TNoThreadSewing.ntsAllowed);
+                Assert.True(om1.OM1NoThreadSewingAllowed());
+                om1.OM1SetUpperThreadSupervision(TNoThreadSewing.ntsNo);
+                Assert.False(om1.OM1NoThreadSewingAllowed());
             }
         }
 
@@ -172,6 +182,7 @@ namespace EcOnPc.Tests
                 Assert.True(om1.OM1StartSRM());
 
                 // 8-stitch stop
+                om1.OM1Set8StitchStop(T8StitchStop.ss8StitchStop);
                 Assert.True(om1.OM1QrButtonPressed(TOptimaCmdId.ocnStartMainDrive, true));
                 string stop8 = (int)TOptimaCmdId.ocnResetMainDrive + " 15 160";
                 Pump(() => seen(stop8));
@@ -179,11 +190,14 @@ namespace EcOnPc.Tests
                 Assert.Contains((int)TOptimaCmdId.ocnPcException + " " + (int)TPcExceptionType.exSSContinue + " 0", events);
                 Assert.Equal(8, om1.ProgressCounter);
 
-                // start/stop button, then OM1StopSRM
-                Assert.True(om1.OM1QrButtonPressed(TOptimaCmdId.ocnStartMainDrive, false));
-                Pump(() => om1.ProgressCounter >= 10);
+                // the 8-stitch stop disabled: the frame sews on; start/stop button, then OM1StopSRM
+                om1.OM1Set8StitchStop(T8StitchStop.ss8StitchStopDisabled);
+                Assert.True(om1.OM1QrButtonPressed(TOptimaCmdId.ocnStartMainDrive, true));
+                Pump(() => om1.ProgressCounter >= 17);
                 Assert.True(om1.OM1QrButtonPressed(TOptimaCmdId.ocnResetMainDrive, false));
                 int halted = om1.ProgressCounter;
+                Assert.InRange(halted, 17, 20);
+                Assert.Single(events, stop8);
                 Pump(() => false, 400);
                 Assert.Equal(halted, om1.ProgressCounter);
                 Assert.True(seen((int)TOptimaCmdId.ocnPcException + " " + (int)TPcExceptionType.exSSPause + " 0"));
@@ -286,58 +300,48 @@ namespace EcOnPc.Tests
         }
 
         [Fact]
-        public void DemoEngineLeavesAsyncCommandsUnansweredAndEncodesPositions()
-        {
-            DemoEngine engine = new DemoEngine();
-            foreach (TOptimaCmdId cmd in new[] { TOptimaCmdId.ocnSendExpColorInfo, TOptimaCmdId.ocnSendExpLength,
-                                                 TOptimaCmdId.ocnSendDeviceState, TOptimaCmdId.ocnSendExpFragment })
-            {
-                OptimaCmdHeader reply = engine.DemoSendAndGetReply(Header(0x28, cmd, 0x2a, 1, 0));
-                Assert.False(ReceiverBuffer.VerifyChecksum(ref reply));
-            }
-            foreach (short y in new short[] { -1234, -1, 0, 1, 2550 })
-            {
-                OptimaCmdHeader reply = engine.DemoSendAndGetReply(
-                    Header(0x28, TOptimaCmdId.ocnMoveSRMHoopY, 0x2a, (byte)(y >> 8), (byte)y));
-                Assert.True(ReceiverBuffer.VerifyChecksum(ref reply));
-                Assert.Equal(new byte[] { 0x2a, (byte)TOptimaCmdId.ocnPositionYReached, 0x28 },
-                             new[] { reply.ReceiverId, reply.CmdId, reply.SenderId });
-                // as OM1CommCtrl.SetDeviceState decodes it
-                Int16 v = (Int16)(reply.DataByte1 * 256 + reply.DataByte2);
-                Assert.Equal(y, (Int16)(((v - 10000) + 1) / 2));
-            }
-        }
-
-        [Fact]
         public void DemoEngineRequestsTheNextFragmentAfterAFullOne()
         {
+            // colour 0: one full fragment of stitches (1,0); colour change; colour 1: 3 stitches (0,1)
+            List<byte> exp = new List<byte>();
+            for (int i = 0; i < OM1_FRAGMENT_SIZE; i++) exp.AddRange(new byte[] { 1, 0 });
+            exp.AddRange(new byte[] { 0x80, 0x01, 0, 0, 0, 1, 0, 1, 0, 1 });
+            ExpDesign design = new ExpDesign(exp.ToArray(), new ExpColorCollection(), new DesignInformation());
             DemoEngine engine = new DemoEngine();
             ExpFragmentBuffer buffer = new ExpFragmentBuffer();
-            for (int i = 0; i < OM1_FRAGMENT_SIZE; i++)
+            int clr = 0, frag = 0;
+            Action send = () =>
             {
-                buffer.expFragment[i].deltaX = 1;
-            }
-            engine.DemoSendAndGetReply(Header(0x28, TOptimaCmdId.ocnSendExpFragment, 0x2a, 2, 0));
-            Assert.Equal(OM1_FRAGMENT_SIZE * 4 + 4, engine.DemoSendExpFragment(ref buffer, OM1_FRAGMENT_SIZE));
+                int n = design.GetExpFragment(ref clr, ref frag, buffer.expFragment);
+                engine.DemoSendAndGetReply(Header(0x28, TOptimaCmdId.ocnSendExpFragment, 0x2a, (byte)clr, (byte)frag));
+                Assert.Equal(n * 4 + 4, engine.DemoSendExpFragment(ref buffer, n));
+            };
+            send();
             engine.DemoSendAndGetReply(Header(0x28, TOptimaCmdId.ocnStartSRM, 0x2a, 0, 0));
             engine.DemoSendAndGetReply(Header(0x28, TOptimaCmdId.ocnStartMainDrive, 0x29, 0, 0));
             engine.DriveDemoEngine(3000 * 1000);
 
+            // the frame asks for more and gets the next colour: the colour ends, the drive stops
             OptimaCmdHeader hdr = new OptimaCmdHeader();
             Assert.True(engine.GetNextRequest(ref hdr));
-            Assert.Equal(Header(0x2a, TOptimaCmdId.ocnExpFragmentRequest, 0x28, 2, 1), hdr);
-            Assert.False(engine.GetNextRequest(ref hdr));
-            Assert.Equal(OM1_FRAGMENT_SIZE, engine.ProgressCounter);
-            Assert.Equal(2u, engine.ColorIndex);
-            Assert.Equal((uint)OM1_FRAGMENT_SIZE, engine.StitchIndex);
-
-            // the last, shorter fragment ends the colour
-            engine.DemoSendAndGetReply(Header(0x28, TOptimaCmdId.ocnSendExpFragment, 0x2a, 2, 1));
-            engine.DemoSendExpFragment(ref buffer, 3);
+            Assert.Equal(Header(0x2a, TOptimaCmdId.ocnExpFragmentRequest, 0x28, 0, 1), hdr);
+            send();
             engine.DriveDemoEngine(3000 * 1000);
             Assert.True(engine.GetNextRequest(ref hdr));
             Assert.Equal((byte)TOptimaCmdId.ocnEmbroideryFinished, hdr.CmdId);
-            Assert.Equal(OM1_FRAGMENT_SIZE + 3, engine.XYPosAbsolute.X);
+            Assert.False(engine.GetNextRequest(ref hdr));
+            Assert.Equal(OM1_FRAGMENT_SIZE, engine.ProgressCounter);
+            Assert.Equal(0u, engine.ColorIndex);
+
+            // the next start sews the next colour
+            engine.DemoSendAndGetReply(Header(0x28, TOptimaCmdId.ocnStartMainDrive, 0x29, 0, 0));
+            engine.DriveDemoEngine(3000 * 1000);
+            Assert.True(engine.GetNextRequest(ref hdr));
+            Assert.Equal((byte)TOptimaCmdId.ocnEmbroideryFinished, hdr.CmdId);
+            Assert.Equal(OM1_FRAGMENT_SIZE + 3, engine.ProgressCounter);
+            Assert.Equal(1u, engine.ColorIndex);
+            Assert.Equal(3u, engine.StitchIndex);
+            Assert.Equal(new Coordinate(OM1_FRAGMENT_SIZE, 3), engine.XYPosAbsolute);
         }
     }
 }

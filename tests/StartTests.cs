@@ -34,14 +34,24 @@ namespace EcOnPc.Tests
                 Assert.Equal(OptimaCommands.TCalibrationState.pcCalibrated, link.OM1GetCalibrated());
                 Assert.Equal("House - LargeHoop", screen.Text);
 
+                // the whole house (20 x 30 mm), centred, fills the window less the margin of 5 mm each side
                 ExpDesign design = MainScreen.LoadDesign(sample);
                 using (Bitmap bitmap = new Bitmap(screen.Width, screen.Height))
                 {
                     screen.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
-                    for (int i = 0; i < design.ExpColorList.Count; i++)
+                    Color[] colors = new Color[design.ExpColorList.Count];
+                    for (int i = 0; i < colors.Length; i++)
                     {
-                        Assert.True(Contains(bitmap, design.ExpColorList[i].ColorVal), "colour " + i);
+                        colors[i] = design.ExpColorList[i].ColorVal;
+                        Assert.True(Bounds(bitmap, colors[i]).Width > 0, "colour " + i);
                     }
+                    Rectangle window = screen.ClientRectangle;
+                    Rectangle house = Bounds(bitmap, colors);
+                    float k = Math.Min(window.Width / 30f, window.Height / 40f);
+                    Assert.InRange(house.Width, 20 * k - 3, 20 * k + 3);
+                    Assert.InRange(house.Height, 30 * k - 3, 30 * k + 3);
+                    Assert.InRange(house.Left + house.Right - window.Left - window.Right, -8, 8);
+                    Assert.InRange(house.Top + house.Bottom - window.Top - window.Bottom, -8, 8);
                 }
 
                 // an event of the machine reaches the log
@@ -56,19 +66,25 @@ namespace EcOnPc.Tests
             Assert.Contains(absent, Assert.Throws<FileNotFoundException>(() => MainScreen.LoadDesign(absent)).Message);
         }
 
-        private static bool Contains(Bitmap bitmap, Color color)
+        // the smallest rectangle around the pixels of these colours
+        private static Rectangle Bounds(Bitmap bitmap, params Color[] colors)
         {
+            int left = bitmap.Width, top = bitmap.Height, right = 0, bottom = 0;
             for (int x = 0; x < bitmap.Width; x++)
             {
                 for (int y = 0; y < bitmap.Height; y++)
                 {
-                    if (bitmap.GetPixel(x, y).ToArgb() == color.ToArgb())
+                    int argb = bitmap.GetPixel(x, y).ToArgb();
+                    if (Array.Exists(colors, c => c.ToArgb() == argb))
                     {
-                        return true;
+                        left = Math.Min(left, x);
+                        top = Math.Min(top, y);
+                        right = Math.Max(right, x + 1);
+                        bottom = Math.Max(bottom, y + 1);
                     }
                 }
             }
-            return false;
+            return Rectangle.FromLTRB(left, top, right, bottom);
         }
 
         [Fact]
@@ -112,6 +128,16 @@ namespace EcOnPc.Tests
                 link.OM1SetHoopCode(OptimaCommands.THoopCode.hcMiddleHoop);
                 Assert.True(screen.PerformCalibration());
                 Assert.Equal(OptimaCommands.THoopCode.hcMiddleHoop, screen.HoopManager.AttachedHoop.HoopCode);
+
+                // the small hoop on the free arm
+                link.OM1SetHoopCode(OptimaCommands.THoopCode.hcSmallHoop);
+                link.OM1SetFreeArmMode(OptimaCommands.TFreiarmCode.mcFreiarm);
+                Assert.True(screen.LoadCurrentHoopCode());
+                Hoop freeArm = screen.HoopManager.AttachedHoop;
+                Assert.Equal("SmallHoopFreeArm", freeArm.HoopName);
+                Assert.True(screen.SetHoopPosition(20, -30, false));
+                Assert.Equal(new Coordinate(20, -30), freeArm.CurrentPosition);
+                Assert.Equal(freeArm.TranslateAbsoluteToCenterHoopCoordinate(new Coordinate(20, -30)), link.XYPosAbsolute);
             }
         }
 
