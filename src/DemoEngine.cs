@@ -92,13 +92,13 @@ namespace EcOnPc
 
         private static OptimaCmdHeader Reply(byte sender, TOptimaCmdId cmd, byte dataByte1, byte dataByte2)
         {
-            OptimaCmdHeader hdr;
+            OptimaCmdHeader hdr = new OptimaCmdHeader();
             hdr.ReceiverId = kPc;
             hdr.CmdId = (byte)cmd;
             hdr.SenderId = sender;
             hdr.DataByte1 = dataByte1;
             hdr.DataByte2 = dataByte2;
-            hdr.CmdChecksum = (byte)(kPc ^ hdr.CmdId ^ sender ^ dataByte1 ^ dataByte2);
+            hdr.CmdChecksum = OM1CommCtrl.CalcChecksum(hdr);
             return hdr;
         }
         private static OptimaCmdHeader StateReply(byte sender, TOptimaCmdId cmd, ulong state)

@@ -1452,7 +1452,7 @@ namespace EcOnPc
             return (m_ReceiverBuffer.EmSmIsTalking);
         }
 
-        private static byte CalcChecksum(OptimaCmdHeader hdr)
+        internal static byte CalcChecksum(OptimaCmdHeader hdr)
         {
             return (byte)(hdr.ReceiverId ^ hdr.CmdId ^ hdr.SenderId ^ hdr.DataByte1 ^ hdr.DataByte2);
         }

@@ -152,7 +152,7 @@ namespace EcOnPc
 
         public static bool VerifyChecksum(ref OptimaCmdHeader hdr)
         {
-            return hdr.CmdChecksum == (byte)(hdr.ReceiverId ^ hdr.CmdId ^ hdr.SenderId ^ hdr.DataByte1 ^ hdr.DataByte2);
+            return hdr.CmdChecksum == OM1CommCtrl.CalcChecksum(hdr);
         }
     }
 }
