@@ -650,7 +650,7 @@ namespace EcOnPc
 			if (index0 >= 0 && index1 > 0)
 			{
 				// If a vendor tag is found, cut it off.
-				fileName = fileName.Substring(0, index0 - 1) + fileName.Substring(index1 + 1, fileName.Length - index1 - 1);
+				fileName = fileName.Substring(0, index0).TrimEnd() + fileName.Substring(index1 + 1, fileName.Length - index1 - 1);
 			}
 			fileName = fileName.ToLower();
 			return fileName + ";" + expDesign.DesignInfo.NbOfColors.ToString();

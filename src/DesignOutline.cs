@@ -145,7 +145,7 @@ namespace EcOnPc
 			double winkel = Math.Atan2(pt.Y, pt.X);
 			p = (float)Math.Sqrt(pt.X*pt.X+pt.Y*pt.Y);
 			dExact = (float)(winkel*180/Math.PI);
-			d = (int)Math.Round((dExact+180)/4);
+			d = (int)Math.Round((dExact+180)/4) % mNbOfPt;
 		}
 		
 		// private members

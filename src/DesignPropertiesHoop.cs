@@ -155,7 +155,7 @@ namespace EcOnPc
 					name = name.Replace('Ù', 'U');
 					name = name.Replace('Ú', 'U');
 					name = name.Replace('Û', 'U');
-					name = name.Replace('Ü', 'U');
+					name = name.Replace("Ü",  "Ue");
 					name = name.Replace('Ý', 'Y');
 					name = name.Replace('Þ', 'p');
 					name = name.Replace('ß', 'b');

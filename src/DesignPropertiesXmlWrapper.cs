@@ -48,19 +48,26 @@ namespace EcOnPc
 			WhitespaceHandling = WhitespaceHandling.None;
 
 			_ExpColorList = new ExpColorCollection();
-			
-			FileInfo finfo = new FileInfo(ExtractItem("adx_exp_name"));
-			_DesignInformation.FileName = finfo.FullName;
-			_DesignInformation.FileName = finfo.Name;
+			try
+			{
+				FileInfo finfo = new FileInfo(ExtractItem("adx_exp_name"));
+				_DesignInformation.FileName = finfo.FullName;
+				_DesignInformation.FileName = finfo.Name;
 
-			_DesignInformation.NbOfStitches = Convert.ToUInt32(ExtractItem("no_stitches"), 10);
-			_DesignInformation.NbOfJumps = Convert.ToUInt32(ExtractItem("no_jumps"), 10);
-			_DesignInformation.NbOfColors = Convert.ToUInt32(ExtractItem("no_colour_changes"), 10) + 1;
-			string title = ExtractItem("title");
-			title = ReplaceUmlaute(title);
-			_DesignInformation.Title = title;
-			
-			ExtractThreadList();
+				_DesignInformation.NbOfStitches = Convert.ToUInt32(ExtractItem("no_stitches"), 10);
+				_DesignInformation.NbOfJumps = Convert.ToUInt32(ExtractItem("no_jumps"), 10);
+				_DesignInformation.NbOfColors = Convert.ToUInt32(ExtractItem("no_colour_changes"), 10) + 1;
+				string title = ExtractItem("title");
+				title = ReplaceUmlaute(title);
+				_DesignInformation.Title = title;
+
+				ExtractThreadList();
+			}
+			catch (Exception)
+			{
+				Close();
+				throw;
+			}
 		}
 
 		/// <summary>
@@ -165,17 +172,14 @@ namespace EcOnPc
 		// private
 		private static string RemoveLetter(string strg)
 		{
-			int i,   ziffern = 0, erste = 0;
-			bool zStart = false;
+			int i;
+			string ziffern = string.Empty;
 			for(i=0;i<strg.Length;i++)
 			{
 				if(Char.IsDigit(strg[i]))
-					{	ziffern++;
-					if(zStart==false) erste=i;
-					zStart = true;
-				}
+					ziffern += strg[i];
 			
-			}return strg.Substring(erste, ziffern);
+			}return ziffern;
 		}
 
 		// reads the value of an element (look RetrieveAttributeValue )
@@ -232,7 +236,7 @@ namespace EcOnPc
 					name = name.Replace('Ù', 'U'); 
 					name = name.Replace('Ú', 'U'); 
 					name = name.Replace('Û', 'U'); 
-					name = name.Replace('Ü', 'U'); 
+					name = name.Replace("Ü", "Ue"); 
 					name = name.Replace('Ý', 'Y'); 
 					name = name.Replace('Þ', 'p'); 
 					name = name.Replace('ß', 'b'); 

@@ -174,6 +174,11 @@ namespace EcOnPc
                         expCtrl.cmd = mExpData[i + 1];
                         expCtrl.x = (sbyte)mExpData[i + 2];
                         expCtrl.y = (sbyte)mExpData[i + 3];
+                        if (expCtrl.cmd == kCmdLongJump)
+                        {
+                            len = sizeof(ExpControl) + sizeof(ExpRapport);
+                            continue;
+                        }
 
                         p0.Y += expCtrl.y;
                         p0.X += expCtrl.x;
@@ -312,6 +317,9 @@ namespace EcOnPc
                                     mDesignInfo.NbOfJumps++;
                                 }
                                 break;
+                            case kCmdLongJump:
+                                len += sizeof(ExpRapport);
+                                break;
                             default:
                                 break;
                         }
@@ -366,11 +374,12 @@ namespace EcOnPc
             mExpColorListOrg.Clone(mExpColorList);
 
         }
+        private static Random mRandom = new Random();
         public static Color ShakeColors(bool color)
         {
             System.UInt32 answer = 0xff000000;
 
-            System.Random rnd = new Random();
+            System.Random rnd = mRandom;
             System.UInt32 base_color = (System.UInt32) rnd.Next(256);
             if (color)
             {
@@ -456,7 +465,7 @@ namespace EcOnPc
             }
             col.NbOfStitches = (uint)idx;
             colorLayer.CreateOptimizedPcLayer(false);
-            mDesignInfo.NbOfStitches += (uint)idx;
+            mDesignInfo.NbOfStitches += (uint)(idx - colorLayer.RealLayerStartIndex);
             mExpColorList.Add(col);
             mExpColorListOrg.Add(col);
             mExpColorLayerList.Add(colorLayer);
@@ -506,7 +515,7 @@ namespace EcOnPc
             }
             col.NbOfStitches = (uint)idx;
             colorLayer.CreateOptimizedPcLayer(false);
-            mDesignInfo.NbOfStitches += (uint)idx;
+            mDesignInfo.NbOfStitches += (uint)(idx - colorLayer.RealLayerStartIndex);
             mExpColorList.Add(col);
             mExpColorListOrg.Add(col);
             mExpColorLayerList.Add(colorLayer);
@@ -527,6 +536,7 @@ namespace EcOnPc
             }
             SolidBrush pb = new SolidBrush(Color.WhiteSmoke);
             gr.FillRectangle(pb, rect);
+            pb.Dispose();
 
             //limitation to mm
             Size szMax = new Size(rect.Right, rect.Bottom);
@@ -623,6 +633,8 @@ namespace EcOnPc
             this.mDesignOutline.Center = pc0;
             RectangleF recf = this.mDesignOutline.BoundRectangle;
             gr.DrawRectangle(pen1, recf.Left, recf.Top, recf.Width, recf.Height);
+            pen.Dispose();
+            pen1.Dispose();
         }
 
         public uint NbOfStitches
@@ -889,7 +901,7 @@ namespace EcOnPc
 
             if (nbOfStitches >= nbStOfCurrColor)
             {
-                nbOfStitches = nbStOfCurrColor - 1;
+                nbOfStitches = Math.Max(nbStOfCurrColor, 1) - 1;
             }
 
             if (mProgressStitchIdx < nbOfStitches)
@@ -932,7 +944,7 @@ namespace EcOnPc
             mProgressStitchIdx = stitchIndex;
             if (mProgressStitchIdx >= GetNbOfStitchesOfColor(mProgressColorIdx))
             {
-                mProgressStitchIdx = GetNbOfStitchesOfColor(mProgressColorIdx) - 1;
+                mProgressStitchIdx = Math.Max(GetNbOfStitchesOfColor(mProgressColorIdx), 1) - 1;
             }
 
             mProcessStitchIdx = mProgressStitchIdx;
@@ -1013,7 +1025,7 @@ namespace EcOnPc
             if (mProcessStitchIdx == 0)
             {
                 uint stitches = GetNbOfStitchesOfColor(mProgressColorIdx);
-                if (mProgressStitchIdx >= (stitches - 6))
+                if (mProgressStitchIdx + 6 >= stitches)
                 {
                     return true;
                 }

@@ -251,7 +251,7 @@ public class ExpToXml
         UInt32 nbOfStitchesOfColor = expDesign.NbOfStitchesOfCurrentColor - expDesign.RemainingNbOfStitchesOfCurrentColor;
 
         output = "embroideryProgress\" ";
-        output = "stitchIndex = \"" + SPICIdx.ToString() + "\" ";
+        output += "stitchIndex = \"" + SPICIdx.ToString() + "\" ";
         output += "colorIndex = \"" + expDesign.ProgressColorIdx.ToString() + "\" ";
         output += "retColor = \"" + expDesign.RemainingEmbroideryTimeOfCurrentColor.ToString() + "\" ";
         output += "retDesign = \"" + expDesign.RemainingEmbroideryTime.ToString() + "\" ";
@@ -262,7 +262,7 @@ public class ExpToXml
         output += "doneStitch = \"" + nbOfStitchesOfDesign.ToString() + "\" ";
         output += "doneStitchColor = \"" + nbOfStitchesOfColor.ToString() + "\" ";
         output += "xPos = \"" + coordinate.X.ToString() + "\" ";
-        output += "yPos = \"" + coordinate.Y.ToString() + " ";
+        output += "yPos = \"" + coordinate.Y.ToString() + "\" ";
 
         return output;
     }

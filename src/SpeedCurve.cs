@@ -50,6 +50,7 @@ namespace EcOnPc
 			}
 			catch(FormatException)
 			{
+				mSpeedCurve = null;
 				return false;
 			}
 			return true;
@@ -69,8 +70,8 @@ namespace EcOnPc
 				mJumpCounter--;
 				return 25;
 			}
-			x = Math.Abs((sbyte)x);
-			y = Math.Abs((sbyte)y);
+			x = Math.Abs((int)(sbyte)x);
+			y = Math.Abs((int)(sbyte)y);
 			if(x >= kSpCL) x = kSpCL - 1;
 			if(y >= kSpCL) y = kSpCL - 1;
 			byte speed;

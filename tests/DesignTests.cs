@@ -11,7 +11,7 @@ using Xunit;
 namespace EcOnPc.Tests
 {
 	// The sample, a house: 2 jumps from its centre, blue walls (16 stitches), a jump, a door (5); colour change; 2 jumps, a red roof (8); 20 x 30 mm.
-	// "Bar": a stitch that does not move, a green zigzag of 2400 stitches; colour change; a jump, a cut square (4); 14 x 30 mm.
+	// "Bar": a stitch that does not move, a green zigzag of 2400 stitches, a long jump that goes nowhere; colour change; a jump, a cut square (4); 14 x 30 mm.
 	public class DesignTests : IDisposable
 	{
 		static readonly string SampleXml = MainScreen.WorkingFolder.FullName + "/sample/sample.xml";
@@ -27,12 +27,12 @@ namespace EcOnPc.Tests
 				exp.Add((byte)(i % 2 == 0 ? 60 : -60));
 				exp.Add((byte)((i / 100) % 2 == 0 ? 3 : -3));
 			}
-			exp.AddRange(new byte[] { 0x80, 0x01, 0, 0, 0x80, 0x04, 100, 0, 0, 40, 40, 0, 0, 0xd8, 0xd8, 0 });
+			exp.AddRange(new byte[] { 0x80, 0x82, 0, 0, 0, 0, 0x80, 0x01, 0, 0, 0x80, 0x04, 100, 0, 0, 40, 40, 0, 0, 0xd8, 0xd8, 0 });
 			File.WriteAllBytes(mFolder + "/Bar [shop42].exp", exp.ToArray());
 			mBarXml = mFolder + "/bar.xml";
 			File.WriteAllText(mBarXml, "<design><adx_exp_name value='Bar [shop42].exp'/><no_stitches value='2405'/><no_jumps value='1'/>"
 				+ "<no_colour_changes value='1'/><title value='Grüne Säule'/><thread_list><thread><thrd_color value='40960'/><thrd_density value='60'/>"
-				+ "<thrd_code value='M1147'/><thrd_brand value='Madeira'/><thrd_description value='Green'/></thread><thread><thrd_color value='16777215'/>"
+				+ "<thrd_code value='M11-47'/><thrd_brand value='Madeira'/><thrd_description value='Green'/></thread><thread><thrd_color value='16777215'/>"
 				+ "<thrd_density value=''/><thrd_code value=''/><thrd_brand value=''/><thrd_description value='Cut 2'/></thread></thread_list></design>",
 				Encoding.UTF8);
 		}
@@ -83,7 +83,7 @@ namespace EcOnPc.Tests
 			ExpDesign bar = MainScreen.LoadDesign(mBarXml);
 			Assert.Equal("Gruene Saeule|Bar [shop42].exp|2405|2|2|14|30|7|7|15|15|-70|150|140|-300|2400|-70,-150|-70,-150|0|5|-70,-150|30,-150|1",
 				Info(bar));
-			// letters leave the thread code, a white thread is shown light blue, "Cut n" marks a cut layer with tool n
+			// letters and dashes leave the thread code, a white thread is shown light blue, "Cut n" marks a cut layer with tool n
 			ExpColor green = bar.ExpColorList[0], cut = bar.ExpColorList[1];
 			Assert.Equal("ff00a000|1147|ffddddff|Cut 2|Cut 2|2|False|True", J(green.ColorVal.Name, green.ManufactureCode, cut.ColorVal.Name,
 				cut.Brandname, cut.Description, cut.ManufactureCode, bar.IsCutWork(0), bar.IsCutWork(1)));
@@ -177,8 +177,8 @@ namespace EcOnPc.Tests
 			house.SetProcessStart(4, 1);
 			Coordinate position = new Coordinate(0, 0);
 			house.CalculatePositionOfCurrentStitch(position, false);
-			Assert.Equal("stitchIndex = \"4\" colorIndex = \"1\" retColor = \"1\" retDesign = \"1\" percentColor = \"50\" percentDesign = \""
-				+ 17.1f + "\" nbStitchColor = \"10\" nbStitchDesign = \"35\" doneStitch = \"29\" doneStitchColor = \"5\" xPos = \"0\" yPos = \"150 ",
+			Assert.Equal("embroideryProgress\" stitchIndex = \"4\" colorIndex = \"1\" retColor = \"1\" retDesign = \"1\" percentColor = \"50\" percentDesign = \""
+				+ 17.1f + "\" nbStitchColor = \"10\" nbStitchDesign = \"35\" doneStitch = \"29\" doneStitchColor = \"5\" xPos = \"0\" yPos = \"150\" ",
 				ExpToXml.GetProgressInXml(house, position));
 			Assert.Equal("<RecommendedHoop hoopCode=\"15\" name=\"LargeHoop\" grid=\"noGrid\" />",
 				Doc(ExpToXml.CreateRecommendedHoopInfoInXml(OptimaCommands.THoopCode.hcLargeHoop, "LargeHoop")).OuterXml);
@@ -224,7 +224,8 @@ namespace EcOnPc.Tests
 			Assert.Equal(400, bar.GetExpFragment(ref clr, ref fragmentIndex, fragment));
 			Assert.Equal("1|0|1|60,-3,0,100|-60,-3,0,100", J(fragmentIndex, clr, bar.ProcessColorIdx, F(fragment[100]), F(fragment[399])));
 			Assert.Equal(5, bar.GetExpFragment(ref clr, ref fragmentIndex, fragment));
-			Assert.Equal("1|0|100,0,4,100", J(clr, fragmentIndex, F(fragment[0])));
+			// a colour of fewer than six stitches is finished once it is sent
+			Assert.Equal("1|0|100,0,4,100|True", J(clr, fragmentIndex, F(fragment[0]), bar.ColorLayerFinished()));
 			Assert.Equal(2000u, bar.ProcessDesign(0, 0, raw = Fragment()));
 			Assert.Equal("0,0,0,100|60,3,0,100|2000", J(F(raw[0]), F(raw[1]), bar.ProcessStitchIdx));
 		}
@@ -273,7 +274,7 @@ namespace EcOnPc.Tests
 				while (onOutline && next < outline.Length && pos.Equals(outline[next])) next++;
 			}
 			int n = layer.ColorLayer.Length;
-			Assert.Equal(J(outline.Length, outline[0], name, 3, jumps + nbOfJumps, stitches + n, n, n), J(next, pos, d.ExpColorList[last].Description,
+			Assert.Equal(J(outline.Length, outline[0], name, 3, jumps + nbOfJumps, stitches + n - nbOfJumps, n, n), J(next, pos, d.ExpColorList[last].Description,
 				d.DesignInfo.NbOfColors, d.DesignInfo.NbOfJumps, d.DesignInfo.NbOfStitches, d.GetNbOfStitchesOfColor((uint)last), layer.NbOfPcStitches));
 			// the frame gets the outline's stitches only; the GUI gets it as a black thread
 			d.SetProcessStart(0, (uint)last);
@@ -331,6 +332,13 @@ namespace EcOnPc.Tests
 					location.CreateEmbroideryLocationInXml(bar));
 				using (RegistryKey k = Registry.CurrentUser.OpenSubKey(key, true)) k.SetValue("ExpHeight", 30.5f.ToString());
 				Assert.False(location.ValidEmbroideryLocation(bar));
+				DesignInformation tagged = bar.DesignInfo;
+				tagged.FileName = "[shop42]Bar.exp";
+				bar.DesignInfo = tagged;
+				string first = EmbroideryLocation.CreateSignature(bar);
+				tagged.FileName = "Bar[shop42].exp";
+				bar.DesignInfo = tagged;
+				Assert.Equal("bar.exp;2|bar.exp;2", J(first, EmbroideryLocation.CreateSignature(bar)));
 			}
 			finally
 			{

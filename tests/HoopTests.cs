@@ -303,9 +303,10 @@ namespace EcOnPc.Tests
 			// x 10 -> 670, y 50 -> 326 per minute; the speed is sent in steps of 4
 			Assert.Equal(82, curve.GetSpeed(10, 50, 0));
 			Assert.Equal(184, curve.GetIntervall(10, 50));
-			// the frame's bytes: 216 is -40, 226 is -30
+			// the frame's bytes: 216 is -40, 226 is -30, 128 is -128
 			Assert.Equal(102, curve.GetSpeed(0, 216, 0));
 			Assert.Equal(163, curve.GetSpeed(226, 0, 0));
+			Assert.Equal(38, curve.GetSpeed(128, 0, 0));
 			Assert.Equal(468, curve.GetIntervall(127, 127));
 
 			Assert.Equal(25, curve.GetSpeed(10, 10, ExpDesign.kCmdJMP_JUMP));
