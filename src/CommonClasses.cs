@@ -158,10 +158,17 @@ namespace EcOnPc
 			string hoopType = hoopDocument.ExtractItem("HoopType");
 			if (hoopType.StartsWith(mHoopName))
 			{
-				mSize = new Coordinate(XmlConvert.ToInt32(hoopDocument.ExtractItem("size")), XmlConvert.ToInt32(hoopDocument.GetAttribute("h")));
-				mCenter = new Coordinate(mSize / 2);
-				mVerticalOffset = new Coordinate(0, XmlConvert.ToInt32(hoopDocument.ExtractItem("verticaloffset")));
-				mChangePosition = new Coordinate(XmlConvert.ToInt32(hoopDocument.ExtractItem("changeposition")), XmlConvert.ToInt32(hoopDocument.GetAttribute("y")));
+				try
+				{
+					mSize = new Coordinate(XmlConvert.ToInt32(hoopDocument.ExtractItem("size")), XmlConvert.ToInt32(hoopDocument.GetAttribute("h")));
+					mCenter = new Coordinate(mSize / 2);
+					mVerticalOffset = new Coordinate(0, XmlConvert.ToInt32(hoopDocument.ExtractItem("verticaloffset")));
+					mChangePosition = new Coordinate(XmlConvert.ToInt32(hoopDocument.ExtractItem("changeposition")), XmlConvert.ToInt32(hoopDocument.GetAttribute("y")));
+				}
+				finally
+				{
+					hoopDocument.Close();
+				}
 				mCurrentPosition = new Coordinate(mChangePosition - mCenter);
 
 				int nbOfOutlinePoints = 256;
@@ -181,6 +188,7 @@ namespace EcOnPc
 				{
 					string err = "failed to read XML file " + mHoopFileName + fe.ToString();
 					MessageBox.Show(err);
+					return false;
 				}
 				mOutline = new Coordinate[outlineIndex];
 				for (outlineIndex = 0; outlineIndex < mOutline.Length; outlineIndex++)
@@ -206,6 +214,7 @@ namespace EcOnPc
 				}
 				return true;
 			}
+			hoopDocument.Close();
 			return false;
 		}
 
@@ -365,7 +374,7 @@ namespace EcOnPc
 				// to simplify the calculation, we transform the center of the hoop.
 				a = a - mCenter - mVerticalOffset;
 				b = b - mCenter - mVerticalOffset;
-				if (object.ReferenceEquals(a, b))
+				if (a.Equals(b))
 				{
 					MessageBox.Show("das ist verboten: 2 Punkte am gleichen ort!");
 				}
@@ -416,7 +425,7 @@ namespace EcOnPc
 						lxScale = -lxScale;
 						lyScale = -lyScale;
 					}
-					lDistance = (long)System.Math.Abs(((xDegree / degreeLength) * a.X + (yDegree / degreeLength) * a.Y)) * Multiplier;
+					lDistance = (long)(System.Math.Abs(((xDegree / degreeLength) * a.X + (yDegree / degreeLength) * a.Y)) * Multiplier);
 				}
 
 				InsertLinearisedConstraint(lxScale, lyScale, lDistance, constraintIndex);

@@ -90,7 +90,7 @@ public class HoopManager
 			mAttachedHoop = mHoopList.GetHoop(code);
 			mHoopChanged = true;
 		}
-		else if (mAttachedHoop.HoopCode != code)
+		else if (mAttachedHoop.HoopCode != code && mHoopList.GetHoop(code) != null)
 		{
 			OptimaCommands.THoopCode oldHoopCode = mAttachedHoop.HoopCode;
 			Coordinate backupPosition = mAttachedHoop.BackupPosition;

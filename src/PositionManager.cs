@@ -243,9 +243,8 @@ public class PositionManager
 			mOffsetAfterHoopSectionChange.SetCoordinate(0, 0);
 			nextHoopCode = OptimaCommands.THoopCode.hcUndef;
 			realMoveDone = mMainScreen.SetHoopPosition(goal.X, goal.Y, false);
-	
+			positionManagerStatus = PositionManagerStatus.pmsProceedAfterMegaHoopSectionChange;
 		}
-		positionManagerStatus = PositionManagerStatus.pmsProceedAfterMegaHoopSectionChange;
 		Exception exit = new HoopSectionChangeException(realMoveDone);
 		throw exit;
 	}
@@ -390,7 +389,7 @@ public class PositionManager
 			xmlText += "nextxPos = \"" + absoluteCoordinateForNextAreaChange.X.ToString() + "\" ";
 			xmlText += "nextyPos = \"" + absoluteCoordinateForNextAreaChange.Y.ToString() + "\" ";
 			xmlText += "colorIndex = \"" + colorIndex.ToString() + "\" ";
-			xmlText += "stitchIndex = \"" + stitchIndex.ToString() + " ";
+			xmlText += "stitchIndex = \"" + stitchIndex.ToString() + "\" ";
 		}
 		catch (Exception)
 		{

@@ -108,6 +108,10 @@ namespace EcOnPc.Tests
 			manager.SetAttachedHoop(THoopCode.hcSmallHoop, TFreiarmCode.mcNormal);
 			Assert.Equal("SmallHoopNoFreeArm", manager.GetHoop(THoopCode.hcSmallHoop).HoopName);
 			Assert.Equal("SmallHoopNoFreeArm", Root(manager.CreateHoopInformationInXml("13")).SelectSingleNode("HoopType/@name").Value);
+
+			// a code that no hoop file describes leaves the hoop attached
+			manager.SetAttachedHoop((THoopCode)3, TFreiarmCode.mcNormal);
+			Assert.Equal("SmallHoopNoFreeArm", manager.AttachedHoop.HoopName);
 		}
 
 		[Fact]
@@ -256,9 +260,9 @@ namespace EcOnPc.Tests
 
 			string attributes = PositionManager.GetMegaHoopChangeAttributes(lower, THoopCode.hcMegaHoopUpper, 0, 20,
 				TTransporterState.tsDown, TNeedlePosition.npFrei, TFootState.fsDown, false);
-			Assert.StartsWith("section = \"3\" hoopCode = \"7\" xPos = \"0\" yPos = \"-552\" footInWrongPosition = \"True\" "
+			Assert.Equal("section = \"3\" hoopCode = \"7\" xPos = \"0\" yPos = \"-552\" footInWrongPosition = \"True\" "
 				+ "PresserFoot = \"fsDown\" Needle = \"npFrei\" FeedDog = \"tsDown\" nextSection = \"1\" nextHoopCode = \"11\" "
-				+ "nextxPos = \"0\" nextyPos = \"400\" colorIndex = \"0\" stitchIndex = \"20", attributes);
+				+ "nextxPos = \"0\" nextyPos = \"400\" colorIndex = \"0\" stitchIndex = \"20\" ", attributes);
 			Assert.Contains("footInWrongPosition = \"False\"", PositionManager.GetMegaHoopChangeAttributes(lower, THoopCode.hcMegaHoopUpper, 0, 20,
 				TTransporterState.tsDown, TNeedlePosition.npFrei, TFootState.fsDown, true));
 			Hoop large = new Hoop(THoopCode.hcLargeHoop);
