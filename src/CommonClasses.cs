@@ -780,6 +780,8 @@ namespace EcOnPc
 
 						}
 					}
+					portNameKey.Close();
+					if (driverKey != null) driverKey.Close();
 				}
 				else
 				{   // win98 or so
@@ -805,6 +807,7 @@ namespace EcOnPc
 				string dynEntries = dynDataPath + @"\" + subKeyName;
 				RegistryKey subKeyData = Registry.DynData.OpenSubKey(dynEntries);
 				string friendlyHardwareKey = (string)subKeyData.GetValue("HardWareKey", "undef");
+				subKeyData.Close();
 				comport = ValidFtdiPortName98(friendlyHardwareKey, @"FTDIBUS\" + kFriendRegular);
 				if (comport.Length > 0)
 				{
@@ -824,6 +827,8 @@ namespace EcOnPc
 					break;
 				}
 			}
+			dynData.Close();
+			if (driverKey != null) driverKey.Close();
 		}
 
 		private static string ValidFtdiPortName98(string entry, string friend)
@@ -834,6 +839,7 @@ namespace EcOnPc
 				string portNameName = "Enum" + @"\" + entry;
 				RegistryKey portNameKey = Registry.LocalMachine.OpenSubKey(portNameName);
 				comportName = (string)portNameKey.GetValue("PortName", "");
+				portNameKey.Close();
 			}
 			return comportName;
 		}
@@ -877,6 +883,7 @@ namespace EcOnPc
 						if (ports != null)
 						{
 							string comName = (string)ports.GetValue("PortName", "undef");
+							ports.Close();
 							// if the comportName could be found, the port is valid
 							if (comName == comportName)
 							{
@@ -887,6 +894,7 @@ namespace EcOnPc
 					}
 				}
 			}
+			regKey.Close();
 			return valid;
 		}
 		public static TFirmDownStatus FirmDownOpen()

@@ -83,7 +83,7 @@ namespace EcOnPc
                 m_Logger.WriteLogLine("FirmDownClose normal");
                 FirmDown.FirmDownClose();
 
-				if (Progress < 10 ) // 10%
+				if (Progress < 10 || mFirmDownStatus != TFirmDownStatus.fdNoError) // 10%
 				{
 					mFirmDownStatus = TFirmDownStatus.fdFailed;
 					retVal = false;
@@ -147,6 +147,7 @@ namespace EcOnPc
 			catch (Exception)
 			{
 				Timer1.Enabled = false;
+				mFirmDownStatus = TFirmDownStatus.fdFailed;
                 m_Logger.WriteError("catch Timer1_Elapsed", 0);
 				FirmDown.FirmDownClose();
 			}

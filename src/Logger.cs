@@ -68,7 +68,7 @@ namespace EcOnPc
 		/// <returns>returns a StreamWriter object that could be used for redirecting the logger output.</returns>
 		public StreamWriter GetStreamWriter( string fileName)
 		{
-			if(false == enableLog && false == createNewFile) return null;
+			if(false == enableLog) return null;
 
 			FileInfo fileInfo = new FileInfo(fileName);
 			FileStream writeStream = null;
@@ -90,6 +90,8 @@ namespace EcOnPc
 				enableLog = false;
 				return null;
  			}
+			// renewed once, then appended to
+			createNewFile = false;
 
             StreamWriter logWriter = new StreamWriter(writeStream);
             logWriter.BaseStream.Seek(0, SeekOrigin.End);
@@ -206,7 +208,7 @@ namespace EcOnPc
 			logWriter.WriteLine();
 			uint tick = GetTickCount()-TimeStamp;
 			logWriter.Write("{0} garbage ", tick.ToString());
-			for( int i = 0; i < buff.Length; i++)
+			for( int i = 0; i < nbOfBytes; i++)
                 logWriter.Write("{0} ", buff[i].ToString());
 			logWriter.Write("({0})", nbOfBytes.ToString());
 			logWriter.Flush();

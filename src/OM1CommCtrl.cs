@@ -27,6 +27,7 @@ namespace EcOnPc
         #region definitions, structures
         
         private static ManualResetEvent m_Semaphore = new ManualResetEvent(true);
+        private readonly object m_SyncCommandLock = new object();
 
         // copied from windows CE SDK serial.h
         private struct DCB
@@ -290,6 +291,7 @@ namespace EcOnPc
         {
             this.components = new Container();
             this.DemoTimer = new System.Timers.Timer();
+            this.components.Add(this.DemoTimer);
             this.serialPort1 = new SerialPort(this.components);
             ((System.ComponentModel.ISupportInitialize)(this.DemoTimer)).BeginInit();
             this.SuspendLayout();
@@ -328,6 +330,7 @@ namespace EcOnPc
             }
             if (serialPort1.PortName != com)
             {
+                OM1Close();
                 serialPort1.PortName = com;
             }
             if (m_DemoEngine.Demo == true)
@@ -383,7 +386,7 @@ namespace EcOnPc
             for (int strIndex = 0; strIndex < str.Length; strIndex++)
             {
                 char actCharacter = str[strIndex];
-                if (actCharacter == '-')
+                if (actCharacter == '-' && numFound == false)
                 {
                     factor = -1;
                     numFound = true;
@@ -664,7 +667,7 @@ namespace EcOnPc
                                        (byte)m_PCState,
                                        (byte)(m_PCState >> 8),
                                        TReceiveMode.rmSync);
-            co = XYPosAbsolute;
+            co = m_XYPosAbsoluteValid ? XYPosAbsolute : m_XYPosAbsolute;
             return m_ComOKToSRM;
         }
         public Coordinate OM1GetRelocationPosition(HoopRelocationType relocationType)
@@ -1573,15 +1576,16 @@ namespace EcOnPc
                     m_ESState = rd;
                     break;
                 case TOptimaCmdId.ocnSetMainDriveBrake:
-                    m_ESState = rd;
                     forceProgress = true;
                     m_EmbroideryStopForHoopMoving = true;
                     CreatePcException(TPcExceptionType.exSSPauseAutoContinue, 0);
                     LogSRMStatusChange(rd);
+                    m_ESState = rd;
                     break;
                 case TOptimaCmdId.ocnResetMainDrive:
                     // stop from SSU - pause
                     forceProgress = true;
+                    LogSRMStatusChange(rd);
                     m_ESState = rd;
                     if ((rd & 0x1000) != 0)
                     {
@@ -1603,7 +1607,6 @@ namespace EcOnPc
                     {
                         m_ESState = rd;
                     }
-                    LogSRMStatusChange(rd);
 
                     break;
                 default:
@@ -1863,7 +1866,7 @@ namespace EcOnPc
             buffer[5] = hdr.CmdChecksum;
             if (m_ReceiveMode == TReceiveMode.rmSync)
             {
-				lock (this)
+				lock (m_SyncCommandLock)
 				{
                 
                 m_SemaphoreSignaled = false;

@@ -57,6 +57,17 @@ namespace EcOnPc.Tests
                 // an event of the machine reaches the log
                 link.OM1SetPresserFootStatus(OptimaCommands.TFootState.fsDown);
                 Assert.EndsWith(TOptimaCmdId.ocnPcException + " 2 0", File.ReadAllText(MainScreen.WorkingFolder.FullName + "/EcOnPc.txt"));
+
+                // a log that is renewed keeps every line written after its renewal
+                string renewedLog = MainScreen.WorkingFolder.FullName + "/EcOnPcRenewed.txt";
+                File.WriteAllText(renewedLog, "earlier run");
+                Logger renewed = new Logger("EcOnPcRenewed");
+                renewed.EnableLog = true;
+                renewed.CreateNewFile = true;
+                renewed.WriteLogLine("first");
+                renewed.WriteLogLine("second");
+                string text = File.ReadAllText(renewedLog);
+                Assert.True(!text.Contains("earlier run") && text.Contains("first") && text.Contains("second"), text);
             }
             using (MainScreen screen = new MainScreen(null))
             {
@@ -169,6 +180,8 @@ namespace EcOnPc.Tests
                     Assert.False(Link(screen).Demo);
                     Assert.Equal(TConnectionStatus.FirmDownDone, Link(screen).ConnectionStatus);
                     Assert.False(screen.LoadCurrentHoopCode());
+                    Coordinate position;
+                    Assert.False(Link(screen).OM1GetHoopPositionAbsolute(out position));
                 }
             }
             finally
