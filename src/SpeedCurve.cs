@@ -29,6 +29,7 @@ namespace EcOnPc
 		public bool LoadSpeedCurveInformation()
 		{
 			if(mSpeedCurve != null)return true;
+			XmlWrapper xmlReader = null;
 			try
 			{
 				mSpeedCurve = new SpeedCurveElement[kSpCL];
@@ -38,7 +39,7 @@ namespace EcOnPc
 					if(i < 7) { mSpeedCurve[i].x = 670; mSpeedCurve[i].y = 680; }
 					else { mSpeedCurve[i].x = 154; mSpeedCurve[i].y = 128; }
 				}
-				XmlWrapper xmlReader = new XmlWrapper(mSpeedCurveFileName);
+				xmlReader = new XmlWrapper(mSpeedCurveFileName);
 				for(int index = 0;;)
 				{
 					string s = xmlReader.ExtractItem("pt");
@@ -52,6 +53,10 @@ namespace EcOnPc
 			{
 				mSpeedCurve = null;
 				return false;
+			}
+			finally
+			{
+				if(xmlReader != null) xmlReader.Close();
 			}
 			return true;
 		}
