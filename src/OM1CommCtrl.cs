@@ -837,11 +837,11 @@ namespace EcOnPc
             // not by message, but directly
             if (after8Stitches)
             {
-                m_ESState |= 0x2000;
+                m_ESState |= SRM_EXCEPTION_STOP_AFTER_8_STITCHES_MASK;
             }
             else
             {
-                m_ESState &= ~(UInt64)0x2000;
+                m_ESState &= ~SRM_EXCEPTION_STOP_AFTER_8_STITCHES_MASK;
             }
             m_DemoEngine.DemoESStatus = m_ESState;
             m_ComOKToSRM = SendCommand(TOptimaM1ComMember.ocmSRMA200,
@@ -905,7 +905,7 @@ namespace EcOnPc
         /// </summary>
         public TCalibrationState OM1GetCalibrated()
         {
-            if ((m_ESState & 0x0100) != 0)
+            if ((m_ESState & CALIBRATION_MASK) != 0)
             {
                 return TCalibrationState.pcCalibrated;
             }
@@ -1042,7 +1042,7 @@ namespace EcOnPc
         // called in allone-dialog for movement calibration
         public TTransporterState OM1GetFeedDogStatus()
         {
-            if ((m_NMState & 0x0001) != 0)
+            if ((m_NMState & TRANSPORTER_MASK) != 0)
             {
                 return TTransporterState.tsUp;
             }
@@ -1060,17 +1060,17 @@ namespace EcOnPc
             // set bit 0 Klappe Up in NMState
             if (status == TTransporterState.tsUp)
             {
-                m_NMState |= 0x0001;
+                m_NMState |= TRANSPORTER_MASK;
             }
             else
             {
-                m_NMState &= ~(UInt64)0x0001;
+                m_NMState &= ~TRANSPORTER_MASK;
             }
             m_DemoEngine.DemoNMStatus = m_NMState;
         }
         public TFootState OM1GetPresserFootStatus()
         {
-            if ((m_NMState & 0x0002) != 0)
+            if ((m_NMState & FOOT_MASK) != 0)
             {
                 return TFootState.fsUp;
             }
@@ -1089,13 +1089,13 @@ namespace EcOnPc
             // clr bit of Fuss Down in NMState
             if (state == TFootState.fsUp)
             {
-                m_NMState |= 0x0002;
+                m_NMState |= FOOT_MASK;
                 m_DemoEngine.DemoNMStatus = m_NMState;
                 CreatePcException(TPcExceptionType.exPressureFootUp, (int)TPcExceptionParameter.props_0);
             }
             else
             {
-                m_NMState &= ~(UInt64)0x0002;
+                m_NMState &= ~FOOT_MASK;
                 m_DemoEngine.DemoNMStatus = m_NMState;
                 CreatePcException(TPcExceptionType.exPressureFootDown, (int)TPcExceptionParameter.props_0);
             }
@@ -1106,13 +1106,13 @@ namespace EcOnPc
             {
                 return true;
             }
-            return ((m_NMState & 0x0010) != 0);
+            return ((m_NMState & UPPERTHREAD_MASK) != 0);
         }
 
 
         public TNeedlePosition OM1GetNeedlePosition()
         {
-            if ((m_ESState & 0x8000) != 0)
+            if ((m_ESState & EFC_MASK) != 0)
             {
                 return TNeedlePosition.npFrei;
             }
@@ -1131,18 +1131,18 @@ namespace EcOnPc
             // set bit 15 on free nedle
             if (pos == TNeedlePosition.npFrei)
             {
-                m_ESState |= 0x8000;
+                m_ESState |= EFC_MASK;
             }
             else
             {
-                m_ESState &= ~(UInt64)0x8000;
+                m_ESState &= ~EFC_MASK;
             }
             m_DemoEngine.DemoESStatus = m_ESState;
         }
 
         public TFreiarmCode OM1GetFreeArmMode()
         {
-            if ((m_ESState & 0x0080) != 0)
+            if ((m_ESState & FREIARM_MASK) != 0)
             {
                 return TFreiarmCode.mcFreiarm;
             }
@@ -1166,11 +1166,11 @@ namespace EcOnPc
             // set bit 7 on free arm
             if (code == TFreiarmCode.mcFreiarm)
             {
-                m_ESState |= 0x0080;
+                m_ESState |= FREIARM_MASK;
             }
             else
             {
-                m_ESState &= ~(UInt64)0x0080;
+                m_ESState &= ~FREIARM_MASK;
             }
             m_DemoEngine.DemoESStatus = m_ESState;
         }
@@ -1179,18 +1179,18 @@ namespace EcOnPc
         {
             if (code == TNoThreadSewing.ntsNo)
             {
-                m_PCState |= 0x01;
+                m_PCState |= NO_THREAD_SEWING_DISABLED_MASK;
             }
             else
             {
-                m_PCState &= ~(UInt64)0x01;
+                m_PCState &= ~NO_THREAD_SEWING_DISABLED_MASK;
             }
             m_DemoEngine.DemoPCStatus = m_PCState;
         }
 
         public bool OM1NoThreadSewingAllowed()
         {
-            if ((m_PCState & 0x01) == 0x01)
+            if ((m_PCState & NO_THREAD_SEWING_DISABLED_MASK) == NO_THREAD_SEWING_DISABLED_MASK)
             {
                 return false;
             }
@@ -1201,11 +1201,11 @@ namespace EcOnPc
         {
             if (code == T8StitchStop.ss8StitchStopDisabled)
             {
-                m_PCState |= 0x02;
+                m_PCState |= STOP_AFTER_8_STITCHES_DISABLED_MASK;
             }
             else
             {
-                m_PCState &= ~(UInt64)0x02;
+                m_PCState &= ~STOP_AFTER_8_STITCHES_DISABLED_MASK;
             }
             m_DemoEngine.DemoPCStatus = m_PCState;
         }
@@ -1213,18 +1213,18 @@ namespace EcOnPc
         {
             if (code == TSingleColor.scSingleColor)
             {
-                m_PCState |= 0x04;
+                m_PCState |= SINGLE_COLOR_MASK;
             }
             else
             {
-                m_PCState &= ~(UInt64)0x04;
+                m_PCState &= ~SINGLE_COLOR_MASK;
             }
             m_DemoEngine.DemoPCStatus = m_PCState;
         }
 
         public bool OM18StitchStopEnabled()
         {
-            if ((m_PCState & 0x02) == 0x02)
+            if ((m_PCState & STOP_AFTER_8_STITCHES_DISABLED_MASK) == STOP_AFTER_8_STITCHES_DISABLED_MASK)
             {
                 return false;
             }
@@ -1233,13 +1233,13 @@ namespace EcOnPc
 
         public void OM1StartStopPressed()
         {
-            if ((m_PCState & 0x40) == 0x40)
+            if ((m_PCState & START_STOP_MASK) == START_STOP_MASK)
             {
-                m_PCState &= ~(UInt64)0x40;
+                m_PCState &= ~START_STOP_MASK;
             }
             else
             {
-                m_PCState |= 0x40;
+                m_PCState |= START_STOP_MASK;
             }
         }
 
@@ -1260,7 +1260,7 @@ namespace EcOnPc
             THoopCode code = THoopCode.hcUndef;
             if (this.OM1GetCalibrated() == TCalibrationState.pcCalibrated)
             {
-                code = (THoopCode)(m_ESState & 0xf);
+                code = (THoopCode)(m_ESState & HOOP_MASK);
 
             }
             switch (code)
@@ -1281,7 +1281,7 @@ namespace EcOnPc
                     // obtain the last known code!!
                     code = m_HoopCode;
                     // to be sure
-                    m_ESState &= ~(UInt64)0x000f;
+                    m_ESState &= ~HOOP_MASK;
                     // save for use of demo mode
                     m_ESState |= (UInt32)m_HoopCode;
                     break;
@@ -1293,7 +1293,7 @@ namespace EcOnPc
         {
             if (!m_DemoEngine.Demo)
                 return;
-            m_ESState &= ~(UInt64)0x000f;
+            m_ESState &= ~HOOP_MASK;
             m_ESState |= (UInt32)code;
             m_DemoEngine.DemoESStatus = m_ESState;
         }
@@ -1371,7 +1371,7 @@ namespace EcOnPc
                                         break;
                                     }
                                 }
-                                if ((int)m_ExpectedEcho == hdr.CmdId && hdr.ReceiverId != 40)
+                                if ((int)m_ExpectedEcho == hdr.CmdId && hdr.ReceiverId != (byte)TOptimaM1ComMember.ocmSRMA200)
                                 {
                                     // this is the expected command echo for a send command 
                                     //and can be handled by the receipt of a command
@@ -1388,8 +1388,7 @@ namespace EcOnPc
                                     {
                                         switch (hdr.CmdId)
                                         {
-                                            case 0x32:
-                                                //ocnExpLengthRequest
+                                            case (byte)TOptimaCmdId.ocnExpLengthRequest:
                                                 break;
                                             default:
                                                 lock (this)
@@ -1407,16 +1406,16 @@ namespace EcOnPc
                                     // received a "asynchron" event while waiting for a "synchron" commadand response
                                     switch (hdr.CmdId)
                                     {
-                                        case 0x4c:
+                                        case (byte)TOptimaCmdId.ocnSetMainDriveBrake:
                                             this.SetDeviceState(ref hdr);
                                             break;
-                                        case 0x49:
+                                        case (byte)TOptimaCmdId.ocnStartMainDrive:
                                             this.SetDeviceState(ref hdr);
                                             break;
-                                        case 0x4d:
+                                        case (byte)TOptimaCmdId.ocnReleaseMainDriveBrake:
                                             this.SetDeviceState(ref hdr);
                                             break;
-                                        case 0x4a:
+                                        case (byte)TOptimaCmdId.ocnResetMainDrive:
                                             this.SetDeviceState(ref hdr);
                                             break;
                                         default:
@@ -1475,22 +1474,22 @@ namespace EcOnPc
                     m_NMState = rd;
                     break;
                 case TOptimaCmdId.ocnSendDeviceState:
-                    if (hdr.SenderId == 0x29)
+                    if (hdr.SenderId == (byte)TOptimaM1ComMember.ocmOptimaM1)
                     {
                         LogNMStatusChange(rd);
                         m_NMState = rd;
                     }
-                    else if (hdr.SenderId == 0x28)
+                    else if (hdr.SenderId == (byte)TOptimaM1ComMember.ocmSRMA200)
                     {
                         LogSRMStatusChange(rd);
                         m_ESState = rd;
                     }
                     break;
                 case TOptimaCmdId.ocnGetDeviceState:
-                    if (hdr.SenderId == 0x28)
+                    if (hdr.SenderId == (byte)TOptimaM1ComMember.ocmSRMA200)
                     {
                         if (HoopSectionChangeException.ResetMainDriveForHoopSectionChange
-                            && ((rd & 0x0040) != 0))
+                            && ((rd & MOVING_MASK) != 0))
                         {
                             this.CreatePcException(TPcExceptionType.exSSSectionChange, 0);
                             HoopSectionChangeException.ResetMainDriveForHoopSectionChange = false;
@@ -1500,7 +1499,7 @@ namespace EcOnPc
                     }
                     break;
                 case TOptimaCmdId.ocnSendVersion:
-                    if (hdr.SenderId == 0x29)
+                    if (hdr.SenderId == (byte)TOptimaM1ComMember.ocmOptimaM1)
                     {
                         m_VersionNM = "V " + hdr.DataByte1.ToString() + ".";
                         if (hdr.DataByte2 < 10)
@@ -1512,7 +1511,7 @@ namespace EcOnPc
                             m_VersionNM = m_VersionNM + hdr.DataByte2.ToString();
                         }
                     }
-                    else if (hdr.SenderId == 0x28)
+                    else if (hdr.SenderId == (byte)TOptimaM1ComMember.ocmSRMA200)
                     {
                         m_VersionEM = "V " + hdr.DataByte1.ToString() + ".";
                         if (hdr.DataByte2 < 10)
@@ -1587,19 +1586,19 @@ namespace EcOnPc
                     forceProgress = true;
                     LogSRMStatusChange(rd);
                     m_ESState = rd;
-                    if ((rd & 0x1000) != 0)
+                    if ((rd & SRM_EXCEPTION_STOP_ABOUT_MISSING_THREAD_MASK) != 0)
                     {
                         this.CreatePcException(TPcExceptionType.exUpperthreadLost, 0);
                     }
-                    else if ((rd & 0x0400) != 0)
+                    else if ((rd & SRM_EXCEPTION_STOP_ABOUT_SECTION_CHANGE) != 0)
                     {
                         HoopSectionChangeException.ResetMainDriveForHoopSectionChange = true;
                     }
-                    else if ((rd & 0x0800) != 0)
+                    else if ((rd & SRM_EXCEPTION_STOP_ABOUT_SSU_MASK) != 0)
                     {
                         this.CreatePcException(TPcExceptionType.exSSPause, 0);
                     }
-                    else if ((rd & 0x2000) != 0)
+                    else if ((rd & SRM_EXCEPTION_STOP_AFTER_8_STITCHES_MASK) != 0)
                     {
                         this.CreatePcException(TPcExceptionType.exStopAfter8Stitches, 0);
                     }
@@ -1623,9 +1622,9 @@ namespace EcOnPc
         {
             UInt64 changes = m_NMState ^ newStatus;
             m_NMState = newStatus;
-            if ((changes & 0x0001) != 0)
+            if ((changes & TRANSPORTER_MASK) != 0)
             {
-                if ((newStatus & 0x0001) != 0)
+                if ((newStatus & TRANSPORTER_MASK) != 0)
                 {
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status NM: Transporter Up");
                     CreatePcException(TPcExceptionType.exFeedDogUp, (int)TPcExceptionParameter.props_0);
@@ -1637,9 +1636,9 @@ namespace EcOnPc
                     CreatePcException(TPcExceptionType.exFeedDogDown, (int)TPcExceptionParameter.props_0);
                 }
             }
-            if ((changes & 0x0002) != 0)
+            if ((changes & FOOT_MASK) != 0)
             {
-                if ((newStatus & 0x0002) != 0)
+                if ((newStatus & FOOT_MASK) != 0)
                 {
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status NM: Foot Up");
                     CreatePcException(TPcExceptionType.exPressureFootUp, (int)TPcExceptionParameter.props_0);
@@ -1653,9 +1652,9 @@ namespace EcOnPc
                     CreatePcException(TPcExceptionType.exPressureFootDown, (int)TPcExceptionParameter.props_0);
                 }
             }  
-            if ((changes & 0x0020) != 0)
+            if ((changes & MOTOR_MASK) != 0)
             {
-                if ((newStatus & 0x0020) != 0)
+                if ((newStatus & MOTOR_MASK) != 0)
                 {
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status NM: Motor Failed");
                 }
@@ -1664,10 +1663,10 @@ namespace EcOnPc
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status NM: Motor OK");
                 }
             }
-            if ((changes & 0x0040) != 0)
+            if ((changes & SSU_MASK) != 0)
             {
                 // start stop taste pressed
-                if ((newStatus & 0x0040) != 0)
+                if ((newStatus & SSU_MASK) != 0)
                 {
                     CreatePcException(TPcExceptionType.exSSButtonPressed, 0);
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status NM: Start / Stop pressed");
@@ -1677,9 +1676,9 @@ namespace EcOnPc
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status NM: Start / Stop released");
                 }
             }
-            if ((changes & 0x0008) != 0)
+            if ((changes & EMBROIDERY_RUNNING_MASK) != 0)
             {
-                if ((newStatus & 0x0008) != 0)
+                if ((newStatus & EMBROIDERY_RUNNING_MASK) != 0)
                 {
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status NM: Embroidery Running");
                 }
@@ -1688,9 +1687,9 @@ namespace EcOnPc
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status NM: Embroidery Stopped");
                 }
             }
-            if ((changes & 0x0010) != 0)
+            if ((changes & UPPERTHREAD_MASK) != 0)
             {
-                if ((newStatus & 0x0010) != 0)
+                if ((newStatus & UPPERTHREAD_MASK) != 0)
                 {
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status NM: Thread Missing");
                 }
@@ -1699,24 +1698,24 @@ namespace EcOnPc
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status NM: Thread OK");
                 }
             }
-            if ((changes & 0xfe00) != 0)
+            if ((changes & NM_EXCEPTION_MASK) != 0)
             {
                 // state change
-                UInt64 excp = (newStatus & 0xfe00) / 0x200;
+                UInt64 excp = (newStatus & NM_EXCEPTION_MASK) / NM_EXCEPTION_DIV;
                 m_ReceiverBuffer.LogInput.WriteLogLine("Status NM: Exception " + excp.ToString());
             }
         }
         private void LogSRMStatusChange(UInt64 newStatus)
         {
             UInt64 changes = m_ESState ^ newStatus;
-            if ((changes & 0x0f) != 0)
+            if ((changes & HOOP_MASK) != 0)
             {
-                m_ReceiverBuffer.LogInput.WriteLogLine("Status change SRM: Hoop= " + ((THoopCode)(newStatus & 0x0f)).ToString());
+                m_ReceiverBuffer.LogInput.WriteLogLine("Status change SRM: Hoop= " + ((THoopCode)(newStatus & HOOP_MASK)).ToString());
             }
 
-            if ((changes & 0x0010) != 0)
+            if ((changes & XSENSOR_MASK) != 0)
             {
-                if ((newStatus & 0x0010) != 0)
+                if ((newStatus & XSENSOR_MASK) != 0)
                 {
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status change SRM: XSensor Failed");
                 }
@@ -1725,9 +1724,9 @@ namespace EcOnPc
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status change SRM: XSensor OK");
                 }
             }
-            if ((changes & 0x0020) != 0)
+            if ((changes & YSENSOR_MASK) != 0)
             {
-                if ((newStatus & 0x0020) != 0)
+                if ((newStatus & YSENSOR_MASK) != 0)
                 {
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM: Y-Sensor Failed");
                 }
@@ -1736,9 +1735,9 @@ namespace EcOnPc
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM: Y-Sensor OK");
                 }
             }
-            if ((changes & 0x0040) != 0)
+            if ((changes & MOVING_MASK) != 0)
             {
-                if ((newStatus & 0x0040) != 0)
+                if ((newStatus & MOVING_MASK) != 0)
                 {
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM: Move Finished");
                 }
@@ -1747,9 +1746,9 @@ namespace EcOnPc
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM: Move");
                 }
             }
-            if ((changes & 0x0080) != 0)
+            if ((changes & FREIARM_MASK) != 0)
             {
-                if ((newStatus & 0x0080) != 0)
+                if ((newStatus & FREIARM_MASK) != 0)
                 {
                     CreatePcException(TPcExceptionType.exFreeArmFlagChanged, (int)TPcExceptionParameter.props_1);
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM: Freihand");
@@ -1760,9 +1759,9 @@ namespace EcOnPc
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM: Normal");
                 }
             }
-            if ((changes & 0x0100) != 0)
+            if ((changes & CALIBRATION_MASK) != 0)
             {
-                if ((newStatus & 0x0100) == 0x0100)
+                if ((newStatus & CALIBRATION_MASK) == CALIBRATION_MASK)
                 {
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM: Calibrated");
                 }
@@ -1771,9 +1770,9 @@ namespace EcOnPc
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM: Uncal");
                 }
             }
-            if ((changes & 0x8000) != 0)
+            if ((changes & EFC_MASK) != 0)
             {
-                if ((newStatus & 0x8000) != 0)
+                if ((newStatus & EFC_MASK) != 0)
                 {
                     CreatePcException(TPcExceptionType.exNeedleUp, (int)TPcExceptionParameter.props_0);
                     m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM: Nadel Frei");
@@ -1785,26 +1784,26 @@ namespace EcOnPc
                 }
             }
             // die Bits an 10,11,12 bei Änderung ignorieren, da sie einen "Impulscharakter haben"
-            if ((newStatus & 0x0400) != 0)
+            if ((newStatus & SRM_EXCEPTION_STOP_ABOUT_SECTION_CHANGE) != 0)
             {
                 m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM Exception: Mega Hoop Section Change");
             }
-            if ((newStatus & 0x0800) != 0)
+            if ((newStatus & SRM_EXCEPTION_STOP_ABOUT_SSU_MASK) != 0)
             {
                 m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM Exception: SSU Stop");
             }
-            if ((newStatus & 0x1000) != 0)
+            if ((newStatus & SRM_EXCEPTION_STOP_ABOUT_MISSING_THREAD_MASK) != 0)
             {
                 m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM Exception: Stop wegen fehlendem Oberfaden");
 
             }
-            if ((newStatus & 0x2000) != 0)
+            if ((newStatus & SRM_EXCEPTION_STOP_AFTER_8_STITCHES_MASK) != 0)
             {
                 m_ReceiverBuffer.LogInput.WriteLogLine("Status SRM Exception: Stop nach 8 Stichen");
             }
-            if ((changes & 0x4000) != 0)
+            if ((changes & SRM_EXCEPTION_SSU_BUTTON_ACTIV_MASK) != 0)
             {
-                if ((newStatus & 0x4000) != 0)
+                if ((newStatus & SRM_EXCEPTION_SSU_BUTTON_ACTIV_MASK) != 0)
                 {
                     m_ReceiverBuffer.LogInput.WriteLogLine("SSU Button sollte blinken");
                 }
@@ -1838,7 +1837,7 @@ namespace EcOnPc
             if (cmd == TOptimaCmdId.ocnStartMainDrive)
             {
                 // tilt embroidering
-                hdr.SenderId = 0x29;
+                hdr.SenderId = (byte)TOptimaM1ComMember.ocmOptimaM1;
             }
             hdr.CmdChecksum = 0;
             hdr.CmdChecksum = CalcChecksum(hdr);
@@ -2277,7 +2276,7 @@ namespace EcOnPc
             createdCommand.DataByte1 = (byte)exception;
             // used in calibration - no separate status handling
             createdCommand.DataByte2 = (byte)par;
-            createdCommand.CmdId = 0x73;
+            createdCommand.CmdId = (byte)TOptimaCmdId.ocnPcException;
             createdCommand.CmdChecksum = 0;
             createdCommand.CmdChecksum = CalcChecksum(createdCommand);
             lock (this)
