@@ -992,9 +992,9 @@ namespace EcOnPc
             {
                 clrIndex = ExpColorLayerList.Count - 1;
             }
-            if ((mProcessStitchIdx / 2000) != fragmentIndex)
+            if ((mProcessStitchIdx / OptimaCommands.OM1_FRAGMENT_SIZE) != fragmentIndex)
             {
-                fragmentIndex = (int)(mProcessStitchIdx / 2000);
+                fragmentIndex = (int)(mProcessStitchIdx / OptimaCommands.OM1_FRAGMENT_SIZE);
             }
             for (i = 0; i < fragment.Length; i++)
             {

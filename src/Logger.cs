@@ -224,7 +224,7 @@ namespace EcOnPc
 			if(mFullFragment)
 				for(int i=0;i<validElements;i++)
 				{
-					if(fragmentBuffer.expFragment[i].code == 5)
+					if(fragmentBuffer.expFragment[i].code == ExpDesign.kCmdCC_JUMP)
 					{
 						logWriter.WriteLine();
 						logWriter.Write("{0} {1} {2} {3} ({4})", fragmentBuffer.expFragment[i].deltaX.ToString(),
@@ -251,7 +251,7 @@ namespace EcOnPc
 						binaryWriter.Write((short) fragmentBuffer.expFragment[i].deltaX);
 						binaryWriter.Write((short) fragmentBuffer.expFragment[i].deltaY);
 					}
-					if(validElements != 2000)
+					if(validElements != OptimaCommands.OM1_FRAGMENT_SIZE)
 					{
 						binaryWriter.Write((byte) 0x80);
 						binaryWriter.Write((byte) 0x01);

@@ -65,7 +65,7 @@ namespace EcOnPc
 		{
 			if(mSpeedCurve == null) 
 				return 25; // return a value in terms of 4
-			if(code == 0x04) // Jump code
+			if(code == ExpDesign.kCmdJMP_JUMP)
 			{
 				mJumpCounter = 3;
 				return 25;
