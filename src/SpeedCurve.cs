@@ -33,7 +33,7 @@ namespace EcOnPc
 			try
 			{
 				mSpeedCurve = new SpeedCurveElement[kSpCL];
-				for(int i = 0; i < kSpCL; i++)//默认最大速度是680
+				for(int i = 0; i < kSpCL; i++)// default maximum speed is 680
 				{
 					mSpeedCurve[i].stchlen = i;
 					if(i < 7) { mSpeedCurve[i].x = 670; mSpeedCurve[i].y = 680; }
