@@ -601,15 +601,15 @@ namespace EcOnPc
 			ref int xOffset, ref int yOffset, ref OptimaCommands.THoopCode hoopCode)
 		{
 			RegistryKey registeryCU = Registry.CurrentUser.OpenSubKey(this.mRegistryLocation, false);
-			int bla = (int)registeryCU.GetValue(kKeyExpStitchIndex, 0);
-			stitchIndex = (uint)bla;
-			bla = (int)registeryCU.GetValue(kKeyExpColorIndex, 0);
-			colorIndex = (uint)bla;
+			int storedValue = (int)registeryCU.GetValue(kKeyExpStitchIndex, 0);
+			stitchIndex = (uint)storedValue;
+			storedValue = (int)registeryCU.GetValue(kKeyExpColorIndex, 0);
+			colorIndex = (uint)storedValue;
 			xOffset = (int)registeryCU.GetValue(kKeyExpXoffset, 0);
 			yOffset = (int)registeryCU.GetValue(kKeyExpYoffset, 0);
 			// THoopCodeNoHoop
-			bla = (int)registeryCU.GetValue(kKeyExpHoopCode, 15);
-			hoopCode = (OptimaCommands.THoopCode)bla;
+			storedValue = (int)registeryCU.GetValue(kKeyExpHoopCode, 15);
+			hoopCode = (OptimaCommands.THoopCode)storedValue;
 			registeryCU.Close();
 		}
 

@@ -26,7 +26,7 @@ namespace EcOnPc
 
 
 		#region private methods
-		private THoopCode CovertToHoopType(string hoopTypeName)
+		private THoopCode ConvertToHoopType(string hoopTypeName)
 		{
 			if( EHoopType.mega.ToString().Length > hoopTypeName.Length)
 				return THoopCode.hcUndef;

@@ -391,7 +391,7 @@ namespace EcOnPc
             }
             return Color.FromArgb((int)answer);
         }
-        private float GetK(float dpiX, float dpiY, ref System.Drawing.Rectangle rect, float rand)
+        private float GetK(float dpiX, float dpiY, ref System.Drawing.Rectangle rect, float margin)
         {
             if (mKset < 0.0)
             {
@@ -399,8 +399,8 @@ namespace EcOnPc
                 float sizeX = rect.Width / dpiX * 25.4F;
                 float sizeY = rect.Height / dpiY * 25.4F;
 
-                float kY = sizeY / (float)(mDesignInfo.Height + 2 * rand);
-                float kX = sizeX / (float)(mDesignInfo.Width + 2 * rand);
+                float kY = sizeY / (float)(mDesignInfo.Height + 2 * margin);
+                float kX = sizeX / (float)(mDesignInfo.Width + 2 * margin);
 
                 rect.Width = (int)(sizeX + 0.5);
                 rect.Height = (int)(sizeY + 0.5);
@@ -521,7 +521,7 @@ namespace EcOnPc
             mExpColorLayerList.Add(colorLayer);
         }
 
-        public void Show(System.Drawing.Graphics gr, Rectangle rect, float rand)
+        public void Show(System.Drawing.Graphics gr, Rectangle rect, float margin)
         {
             ExpRapport expRapport;
             ExpControl expCtrl = new ExpControl();
@@ -542,7 +542,7 @@ namespace EcOnPc
             Size szMax = new Size(rect.Right, rect.Bottom);
             Size szMin = new Size(rect.Left, rect.Top);
 
-            mK = GetK(gr.DpiX, gr.DpiY, ref rect, rand);
+            mK = GetK(gr.DpiX, gr.DpiY, ref rect, margin);
 
             PointF p0 = new PointF(rect.Width / 2, rect.Height /2);
             PointF pc0 = new PointF(rect.Width / 2, rect.Height / 2);

@@ -246,12 +246,12 @@ public class ExpToXml
     public static string GetProgressInXml(ExpDesign expDesign, Coordinate coordinate)
     {
         string output;
-        int SPICIdx = expDesign.GetPcStitchIndexOfCurrentColor();
+        int pcStitchIndex = expDesign.GetPcStitchIndexOfCurrentColor();
         UInt32 nbOfStitchesOfDesign = expDesign.NbOfStitches - expDesign.RemainingNbOfStitches;
         UInt32 nbOfStitchesOfColor = expDesign.NbOfStitchesOfCurrentColor - expDesign.RemainingNbOfStitchesOfCurrentColor;
 
         output = "embroideryProgress\" ";
-        output += "stitchIndex = \"" + SPICIdx.ToString() + "\" ";
+        output += "stitchIndex = \"" + pcStitchIndex.ToString() + "\" ";
         output += "colorIndex = \"" + expDesign.ProgressColorIdx.ToString() + "\" ";
         output += "retColor = \"" + expDesign.RemainingEmbroideryTimeOfCurrentColor.ToString() + "\" ";
         output += "retDesign = \"" + expDesign.RemainingEmbroideryTime.ToString() + "\" ";

@@ -82,7 +82,7 @@ namespace EcOnPc
         * public section - events
         ***************************************************************************/
         #region public section - events
-        EventHandler g;
+        EventHandler m_OM1CommandHandler;
         // event provided by this class to send out a byte received on the port
         public event EventHandler OM1Command
         {
@@ -90,23 +90,23 @@ namespace EcOnPc
             {
                 lock (this)
                 {
-                    g += value;
+                    m_OM1CommandHandler += value;
                 }
             }
             remove
             {
                 lock (this)
                 {
-                    g -= value;
+                    m_OM1CommandHandler -= value;
                 }
             }
         }
 
         protected virtual void OnOM1Command(EventArgs e)
         {
-            if (g != null)
+            if (m_OM1CommandHandler != null)
             {
-                g(this, e);
+                m_OM1CommandHandler(this, e);
             }
         }
         #endregion
@@ -1531,20 +1531,20 @@ namespace EcOnPc
 
                 case TOptimaCmdId.ocnPositionXReached:
                 case TOptimaCmdId.ocnSendHoopPositionX:
-                    Int16 im550 = (Int16)(hdr.DataByte1 * 256 + hdr.DataByte2);
+                    Int16 positionX = (Int16)(hdr.DataByte1 * 256 + hdr.DataByte2);
                     // der Wert muss kompensiert werden 
-                    im550 = (Int16)(((im550 - 10000) + 1) / 2);
+                    positionX = (Int16)(((positionX - 10000) + 1) / 2);
 
                     m_XYPosAbsoluteValid = false;
-                    m_XYPosAbsolute = new Coordinate((int)im550, (int)0);
+                    m_XYPosAbsolute = new Coordinate((int)positionX, (int)0);
                     break;
                 case TOptimaCmdId.ocnPositionYReached:
                 case TOptimaCmdId.ocnSendHoopPositionY:
-                    Int16 im550y = (Int16)(hdr.DataByte1 * 256 + hdr.DataByte2);
+                    Int16 positionY = (Int16)(hdr.DataByte1 * 256 + hdr.DataByte2);
                     // der Wert muss kompensiert werden 
-                    im550y = (Int16)(((im550y - 10000) + 1) / 2);
+                    positionY = (Int16)(((positionY - 10000) + 1) / 2);
 
-                    m_XYPosAbsolute = new Coordinate(m_XYPosAbsolute.X, im550y);
+                    m_XYPosAbsolute = new Coordinate(m_XYPosAbsolute.X, positionY);
                     m_XYPosAbsoluteValid = true;
                     break;
 
