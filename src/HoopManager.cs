@@ -158,13 +158,13 @@ public class HoopManager
 		OptimaCommands.TFootState footStatus,
 		ExpectedFootState expectedFootState)
 	{
-		StringWriter mStringWriter = new StringWriter();
+		StringWriter stringWriter = new StringWriter();
 		// XML output setup
-		System.Xml.XmlTextWriter mXmlOut = new System.Xml.XmlTextWriter(mStringWriter);
-		mXmlOut.Formatting = System.Xml.Formatting.Indented;
+		System.Xml.XmlTextWriter xmlWriter = new System.Xml.XmlTextWriter(stringWriter);
+		xmlWriter.Formatting = System.Xml.Formatting.Indented;
 
 		// start with HoopPosition
-		mXmlOut.WriteStartElement("CurrentHoopCode");
+		xmlWriter.WriteStartElement("CurrentHoopCode");
 		bool footInWrongPosition = false;
 		if (expectedFootState == ExpectedFootState.efsDown)
 		{
@@ -182,18 +182,18 @@ public class HoopManager
 		}
 		
 		int code = (int) hoopCode;
-		mXmlOut.WriteAttributeString("hoopCode", code.ToString());
-		mXmlOut.WriteAttributeString("name", hoopCode.ToString());
-		mXmlOut.WriteAttributeString("xPos", pos.X.ToString());
-		mXmlOut.WriteAttributeString("yPos", pos.Y.ToString());
-		mXmlOut.WriteAttributeString("footInWrongPosition", footInWrongPosition.ToString());
-		mXmlOut.WriteAttributeString("PresserFoot", footStatus.ToString());
-		mXmlOut.WriteAttributeString("Needle", needlePos.ToString());
-		mXmlOut.WriteAttributeString("FeedDog", feedDogStatus.ToString());
+		xmlWriter.WriteAttributeString("hoopCode", code.ToString());
+		xmlWriter.WriteAttributeString("name", hoopCode.ToString());
+		xmlWriter.WriteAttributeString("xPos", pos.X.ToString());
+		xmlWriter.WriteAttributeString("yPos", pos.Y.ToString());
+		xmlWriter.WriteAttributeString("footInWrongPosition", footInWrongPosition.ToString());
+		xmlWriter.WriteAttributeString("PresserFoot", footStatus.ToString());
+		xmlWriter.WriteAttributeString("Needle", needlePos.ToString());
+		xmlWriter.WriteAttributeString("FeedDog", feedDogStatus.ToString());
 		
-		mXmlOut.WriteEndElement();
-		string result = mStringWriter.ToString();
-		mXmlOut.Close();
+		xmlWriter.WriteEndElement();
+		string result = stringWriter.ToString();
+		xmlWriter.Close();
 		return result;
 	}
 	
@@ -202,23 +202,23 @@ public class HoopManager
 		bool properMove,
 		EThreadAnimation threadAnimation)
 	{
-		StringWriter mStringWriter = new StringWriter();
+		StringWriter stringWriter = new StringWriter();
 		// XML output setup
-		System.Xml.XmlTextWriter mXmlOut = new System.Xml.XmlTextWriter(mStringWriter);
-		mXmlOut.Formatting = System.Xml.Formatting.Indented;
+		System.Xml.XmlTextWriter xmlWriter = new System.Xml.XmlTextWriter(stringWriter);
+		xmlWriter.Formatting = System.Xml.Formatting.Indented;
 
 		// start with HoopPosition
-		mXmlOut.WriteStartElement("HoopPosition");
+		xmlWriter.WriteStartElement("HoopPosition");
 		int code = (int) hoopCode;
-		mXmlOut.WriteAttributeString("properMove", properMove.ToString());
-		mXmlOut.WriteAttributeString("hoopCode", code.ToString());
-		mXmlOut.WriteAttributeString("name", hoopCode.ToString());
-		mXmlOut.WriteAttributeString("xPos", pos.X.ToString());
-		mXmlOut.WriteAttributeString("yPos", pos.Y.ToString());
-		mXmlOut.WriteAttributeString("ThreadAnimation", threadAnimation.ToString());
-		mXmlOut.WriteEndElement();
-		string result = mStringWriter.ToString();
-		mXmlOut.Close();
+		xmlWriter.WriteAttributeString("properMove", properMove.ToString());
+		xmlWriter.WriteAttributeString("hoopCode", code.ToString());
+		xmlWriter.WriteAttributeString("name", hoopCode.ToString());
+		xmlWriter.WriteAttributeString("xPos", pos.X.ToString());
+		xmlWriter.WriteAttributeString("yPos", pos.Y.ToString());
+		xmlWriter.WriteAttributeString("ThreadAnimation", threadAnimation.ToString());
+		xmlWriter.WriteEndElement();
+		string result = stringWriter.ToString();
+		xmlWriter.Close();
 		return result;
 	}
 }

@@ -251,8 +251,8 @@ public class PositionManager
 	
 	public static OptimaCommands.THoopCode PrepareNextMegaHoopSectionChangeWhileEmbroidering(ExpDesign expDesign, Hoop currentHoop)
 	{
-		MegaHoop mHoop = currentHoop as MegaHoop;
-		if (mHoop == null)
+		MegaHoop megaHoop = currentHoop as MegaHoop;
+		if (megaHoop == null)
 		{
 			return currentHoop.HoopCode;
 		}
@@ -281,10 +281,10 @@ public class PositionManager
 			int localColorIndex = 0;
 			int localEntryInColorIndex = 0;
 			Coordinate offset = new Coordinate(0, 0);
-			while (mHoop.IsPointInsideSection(tmpSection, stitchEnd) == true &&
+			while (megaHoop.IsPointInsideSection(tmpSection, stitchEnd) == true &&
 				outsideDesign == true)
 			{
-				if (expDesign.GetNextStitchOffset(ref localEntryInColorIndex, ref localColorIndex, offset) == false)
+				if (expDesign.GetNextStitchOffset(ref localColorIndex, ref localEntryInColorIndex, offset) == false)
 				{
 					outsideDesign = false;
 					break;
@@ -297,17 +297,17 @@ public class PositionManager
 				break;
 			}
 			
-			designColorIndex = localEntryInColorIndex;
-			entryInColorIndex = localColorIndex;
+			designColorIndex = localColorIndex;
+			entryInColorIndex = localEntryInColorIndex;
 
 			mTargetCoordinate.SetCoordinate(stitchEnd);
 			mOffsetAfterHoopSectionChange.SetCoordinate(offset);
 			
 			tmpSection = nextSection[(int) tmpSection + zaehler];
 			int stitchCounterOfNewSection = 0;
-			while (mHoop.IsPointInsideSection(tmpSection, stitchEnd) == true)
+			while (megaHoop.IsPointInsideSection(tmpSection, stitchEnd) == true)
 			{
-				if (expDesign.GetNextStitchOffset(ref localEntryInColorIndex, ref localColorIndex, offset) == false)
+				if (expDesign.GetNextStitchOffset(ref localColorIndex, ref localEntryInColorIndex, offset) == false)
 				{
 					break;
 				}
@@ -349,7 +349,7 @@ public class PositionManager
 		OptimaCommands.TFootState footStatus,
 		bool continueWithEmbroidering)
 	{
-		MegaHoop mHoop = currentHoop as MegaHoop;
+		MegaHoop megaHoop = currentHoop as MegaHoop;
 		bool footInWrongPosition = false;
 		if (footStatus == OptimaCommands.TFootState.fsDown)
 		{
@@ -371,12 +371,12 @@ public class PositionManager
 		Coordinate absoluteCoordinateForNextAreaChange = mTargetCoordinate - mOffsetAfterHoopSectionChange;
 		try
 		{
-			uint code =  (uint) mHoop.HoopCode;
-			uint section =  (uint) MegaHoop.GetMegaHoopSection(mHoop.HoopCode);
+			uint code =  (uint) megaHoop.HoopCode;
+			uint section =  (uint) MegaHoop.GetMegaHoopSection(megaHoop.HoopCode);
 			xmlText = "section = \"" + section.ToString() + "\" ";
 			xmlText += "hoopCode = \"" + code.ToString() + "\" ";
-			xmlText += "xPos = \"" + mHoop.CurrentPosition.X.ToString() + "\" ";
-			xmlText += "yPos = \"" + mHoop.CurrentPosition.Y.ToString() + "\" ";
+			xmlText += "xPos = \"" + megaHoop.CurrentPosition.X.ToString() + "\" ";
+			xmlText += "yPos = \"" + megaHoop.CurrentPosition.Y.ToString() + "\" ";
 			xmlText += "footInWrongPosition = \"" + footInWrongPosition.ToString() + "\" ";
 			xmlText += "PresserFoot = \"" + footStatus.ToString() + "\" ";
 			xmlText += "Needle = \"" + needlePos.ToString() + "\" ";
