@@ -385,11 +385,11 @@ namespace EcOnPc
 				{
 					if (a.X < 0)
 					{
-						lxScale = (long)-1;
+						lxScale = -1;
 					}
 					else
 					{
-						lxScale = (long)1;
+						lxScale = 1;
 					}
 					lxScale = lxScale * Multiplier;
 					lyScale = 0;
@@ -399,11 +399,11 @@ namespace EcOnPc
 				{
 					if (a.Y < 0)
 					{
-						lyScale = (long)-1;
+						lyScale = -1;
 					}
 					else
 					{
-						lyScale = (long)1;
+						lyScale = 1;
 					}
 					lyScale = lyScale * Multiplier;
 					lxScale = 0;

@@ -675,7 +675,6 @@ namespace EcOnPc
         }
         public uint GetEmbroideryTimeOfColorMin(uint clrIndex)
         {
-            uint val = CalcEmbroideryTimeExact(GetNbOfStitchesOfColor(clrIndex));
             uint min = (uint)((float)mExpColorLayerList[(int)clrIndex].GetRemainingEmbroideryTime(0) / 60 + 1);
             return min;
         }
@@ -1035,11 +1034,7 @@ namespace EcOnPc
 
         public int GetPcStitchIndexOfCurrentColor()
         {
-            int ret = 0;
-            ret = this.ExpColorLayerList[(int)this.ProgressColorIdx].PcColorLayer[this.ProgressStitchIdx].index;
-
-
-            return ret;
+            return this.ExpColorLayerList[(int)this.ProgressColorIdx].PcColorLayer[this.ProgressStitchIdx].index;
         }
         public void CalculatePositionOfCurrentStitch(Coordinate co, bool endOfStitch)
         {

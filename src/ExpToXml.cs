@@ -175,7 +175,6 @@ public class ExpToXml
             {
                 int deltaX = 0;
                 int deltaY = 0;
-                string tmp = "";
                 string accum = "";
                 bool first = true;
                 do
@@ -215,9 +214,8 @@ public class ExpToXml
                     }
                 } while (cIdx < colorSize);
 
-                tmp = accum;
                 writer.WriteStartElement("p");
-                writer.WriteAttributeString("t", tmp);
+                writer.WriteAttributeString("t", accum);
                 writer.WriteEndElement();
                 if( cIdx >= colorSize)
                 {

@@ -39,7 +39,7 @@ public class HoopManager
 	
 	public bool NoHoopAtAll
 	{
-		get { return (bool) !mHoopAttached; }
+		get { return !mHoopAttached; }
 	}
 
 	public HoopManager()

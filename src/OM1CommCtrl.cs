@@ -1536,7 +1536,7 @@ namespace EcOnPc
                     positionX = (Int16)(((positionX - 10000) + 1) / 2);
 
                     m_XYPosAbsoluteValid = false;
-                    m_XYPosAbsolute = new Coordinate((int)positionX, (int)0);
+                    m_XYPosAbsolute = new Coordinate(positionX, 0);
                     break;
                 case TOptimaCmdId.ocnPositionYReached:
                 case TOptimaCmdId.ocnSendHoopPositionY:
@@ -1831,8 +1831,8 @@ namespace EcOnPc
             OptimaCmdHeader hdr;
             hdr.ReceiverId = (byte)receiver;
             hdr.CmdId = (byte)cmd;
-            hdr.DataByte1 = (byte)byte1;
-            hdr.DataByte2 = (byte)byte2;
+            hdr.DataByte1 = byte1;
+            hdr.DataByte2 = byte2;
             hdr.SenderId = 0x2a;
             if (cmd == TOptimaCmdId.ocnStartMainDrive)
             {

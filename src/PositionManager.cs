@@ -46,12 +46,12 @@ public class PositionManager
 	
 	public static bool MegaHoopSectionChangeIsRunning
 	{
-		get { return (bool) (positionManagerStatus == PositionManagerStatus.pmsHoopSectionChangeRunning); }
+		get { return positionManagerStatus == PositionManagerStatus.pmsHoopSectionChangeRunning; }
 	}
 	
 	public static bool MegaHoopSectionChangeIsIdle
 	{
-		get { return (bool) (positionManagerStatus == PositionManagerStatus.pmsIdle); }
+		get { return positionManagerStatus == PositionManagerStatus.pmsIdle; }
 	}
 	
 	public static bool ProceedAfterMegaHoopSectionChange
@@ -150,10 +150,8 @@ public class PositionManager
 			if (currentHoop.HoopCode != validHoopCode)
 			{
 				mTargetCoordinate.SetCoordinate(coordinate);
-				Exception exit = null;
 				positionManagerStatus = PositionManagerStatus.pmsHoopSectionChangeRunning;
-				exit = new HoopSectionChangeException(validHoopCode);
-				throw exit;
+				throw new HoopSectionChangeException(validHoopCode);
 			}
 			
 		}
@@ -162,8 +160,7 @@ public class PositionManager
 	public static void StartNextMegaHoopSectionChange()
 	{
 		positionManagerStatus = PositionManagerStatus.pmsHoopSectionChangeRunning;
-		Exception exit = new HoopSectionChangeException(nextHoopCode);
-		throw exit;
+		throw new HoopSectionChangeException(nextHoopCode);
 	}
 	
 	public static bool SetHoopBackFromRelocation(OptimaCommands.THoopCode currentHoopCode)
@@ -245,8 +242,7 @@ public class PositionManager
 			realMoveDone = mMainScreen.SetHoopPosition(goal.X, goal.Y, false);
 			positionManagerStatus = PositionManagerStatus.pmsProceedAfterMegaHoopSectionChange;
 		}
-		Exception exit = new HoopSectionChangeException(realMoveDone);
-		throw exit;
+		throw new HoopSectionChangeException(realMoveDone);
 	}
 	
 	public static OptimaCommands.THoopCode PrepareNextMegaHoopSectionChangeWhileEmbroidering(ExpDesign expDesign, Hoop currentHoop)
