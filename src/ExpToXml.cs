@@ -160,8 +160,7 @@ public class ExpToXml
 
             _WriteElement(writer, "start_position", expDesign.ExpColorLayerList[i].Startpoint.ToString());
             _WriteElement(writer, "end_position", expDesign.ExpColorLayerList[i].Endpoint.ToString());
-            embroideryTime = (UInt32)(expDesign.ExpColorLayerList[i].RealLayerStartIndex+1);
-            _WriteElement(writer, "start_stitch", embroideryTime.ToString());
+            _WriteElement(writer, "start_stitch", (expDesign.ExpColorLayerList[i].RealLayerStartIndex + 1).ToString());
 
             // coords auslesen
             writer.WriteStartElement("coord");
