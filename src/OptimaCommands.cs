@@ -165,22 +165,22 @@ public class OptimaCommands
 		public byte CmdChecksum;
 	}
 
-	public const ulong TRANSPORTER_MASK = (ulong)1;
-	public const ulong FOOT_MASK = (ulong)2;
-	public const ulong EMBROIDERY_RUNNING_MASK = (ulong)8;
-	public const ulong UPPERTHREAD_MASK = (ulong)16;
-	public const ulong MOTOR_MASK = (ulong)32;
-	public const ulong SSU_MASK = (ulong)64;
-	public const ulong MODE_MASK = (ulong)128;
+	public const ulong TRANSPORTER_MASK = 1;
+	public const ulong FOOT_MASK = 2;
+	public const ulong EMBROIDERY_RUNNING_MASK = 8;
+	public const ulong UPPERTHREAD_MASK = 16;
+	public const ulong MOTOR_MASK = 32;
+	public const ulong SSU_MASK = 64;
+	public const ulong MODE_MASK = 128;
 
-	public const ulong NM_EXCEPTION_MASK = (ulong)65024;
-	public const ulong NM_EXCEPTION_DIV = (ulong)512;
+	public const ulong NM_EXCEPTION_MASK = 65024;
+	public const ulong NM_EXCEPTION_DIV = 512;
 
-	public const ulong HOOP_MASK = (ulong)15;
-	public const ulong XSENSOR_MASK = (ulong)16;
-	public const ulong YSENSOR_MASK = (ulong)32;
-	public const ulong MOVING_MASK = (ulong)64;
-	public const ulong FREIARM_MASK = (ulong)128;
+	public const ulong HOOP_MASK = 15;
+	public const ulong XSENSOR_MASK = 16;
+	public const ulong YSENSOR_MASK = 32;
+	public const ulong MOVING_MASK = 64;
+	public const ulong FREIARM_MASK = 128;
 
 
 
@@ -188,20 +188,20 @@ public class OptimaCommands
 	public const int hoopChangePositionX = 500;		// Mittelstellung
 	public const int parkPositionXabsolute = 0;
 	public const int parkPositionYabsolute = 2550;
-	public const ulong CALIBRATION_MASK = (ulong)256;
+	public const ulong CALIBRATION_MASK = 256;
 
-	public const ulong SRM_EXCEPTION_STOP_ABOUT_SECTION_CHANGE = (ulong)1024;
-	public const ulong SRM_EXCEPTION_STOP_ABOUT_SSU_MASK = (ulong)2048;
-	public const ulong SRM_EXCEPTION_STOP_ABOUT_MISSING_THREAD_MASK = (ulong)4096;
-	public const ulong SRM_EXCEPTION_STOP_AFTER_8_STITCHES_MASK = (ulong)8192;
-	public const ulong SRM_EXCEPTION_SSU_BUTTON_ACTIV_MASK = (ulong)16384;
+	public const ulong SRM_EXCEPTION_STOP_ABOUT_SECTION_CHANGE = 1024;
+	public const ulong SRM_EXCEPTION_STOP_ABOUT_SSU_MASK = 2048;
+	public const ulong SRM_EXCEPTION_STOP_ABOUT_MISSING_THREAD_MASK = 4096;
+	public const ulong SRM_EXCEPTION_STOP_AFTER_8_STITCHES_MASK = 8192;
+	public const ulong SRM_EXCEPTION_SSU_BUTTON_ACTIV_MASK = 16384;
 	
-	public const ulong EFC_MASK = (ulong)32768;
+	public const ulong EFC_MASK = 32768;
 
-	public const ulong NO_THREAD_SEWING_DISABLED_MASK = (ulong)1;
-	public const ulong STOP_AFTER_8_STITCHES_DISABLED_MASK = (ulong)2;
-	public const ulong SINGLE_COLOR_MASK = (ulong)4;
-	public const ulong START_STOP_MASK = (ulong)64;
+	public const ulong NO_THREAD_SEWING_DISABLED_MASK = 1;
+	public const ulong STOP_AFTER_8_STITCHES_DISABLED_MASK = 2;
+	public const ulong SINGLE_COLOR_MASK = 4;
+	public const ulong START_STOP_MASK = 64;
 
 	public struct ExpFragment
 	{
