@@ -69,7 +69,7 @@ namespace EcOnPc
 
 		private Coordinate mCenter;
 		private Coordinate mChangePosition;
-		private Coordinate mChangePositionAbsolute = new Coordinate(500, 1065);
+		private Coordinate mChangePositionAbsolute = new Coordinate(OptimaCommands.hoopChangePositionX, OptimaCommands.hoopChangePositionY_Aurora);
 		private Coordinate mBackupPosition = new Coordinate(0, 0);
 
 		private Coordinate[] mOutline;

@@ -677,14 +677,14 @@ namespace EcOnPc
             {
 
                 x = (this.XYPosAbsolute).X;
-                y = (XYPosAbsolute).Y - (2040 + 510);
+                y = (XYPosAbsolute).Y - parkPositionYabsolute;
 
             }
             else
             {
                 
-                x = (XYPosAbsolute).X - 500;
-                y = (XYPosAbsolute).Y - (540 + 525);
+                x = (XYPosAbsolute).X - hoopChangePositionX;
+                y = (XYPosAbsolute).Y - hoopChangePositionY_Aurora;
             }
             //must correct for freehand data received from OM1
             //uses the inherent correction in RelocationTask
