@@ -379,11 +379,10 @@ namespace EcOnPc
         {
             System.UInt32 answer = 0xff000000;
 
-            System.Random rnd = mRandom;
-            System.UInt32 base_color = (System.UInt32) rnd.Next(256);
+            System.UInt32 base_color = (System.UInt32) mRandom.Next(256);
             if (color)
             {
-                answer += (System.UInt32)((base_color * 256 + rnd.Next(256)) * 256 + rnd.Next(256));
+                answer += (System.UInt32)((base_color * 256 + mRandom.Next(256)) * 256 + mRandom.Next(256));
             }
             else
             {
